@@ -15,10 +15,10 @@ public sealed record LicenseInfo(
 
 public enum LicenseState
 {
-    Missing,
+    Unlicensed,
     Checking,
     Unreachable,
-    Blocked,
+    Locked,
     Verifying,
     Active,
 }
@@ -27,5 +27,5 @@ public sealed record LicenseStatus(
     LicenseState State,
     string? Reason,
     string? Message,
-    LicenseInfo? License,
-    bool Offline);
+    LicenseInfo? License = null,
+    bool Offline = false);

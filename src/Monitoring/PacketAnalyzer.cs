@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 
 using WeldaDor.Monitoring;
-using WeldaDor.Native;
 
 namespace WeldaDor.Monitoring;
 
@@ -123,7 +122,7 @@ public sealed partial class PacketAnalyzer : IDisposable
         _all.Add(s, inb, p.WireLength);
 
         if (inb && p.SrcMac != _myMac && p.Src != null && (p.IsArp || IpUtil.Scope(p.Src) == "LAN"))
-            _lan.Seen(p.Src, p.SrcMac, p.Time, fromPacket: true);
+            _lan.Seen(p.Src, p.SrcMac, p.Time, fromFrame: true);
 
         string? kind = null;
         string? detail = null;

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.Json;
-using WeldaDor.Capture;
 
 namespace WeldaDor.Monitoring;
 
