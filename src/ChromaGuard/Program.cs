@@ -31,7 +31,7 @@ static class Program
     static int Main(string[] args)
     {
         MoveOldDataFolder();
-        bool isAdmin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+        bool isAdmin = Environment.IsPrivilegedProcess;
         if (!isAdmin && !args.Contains("--no-elevate") && RelaunchElevated(args)) return 0;
 
 #pragma warning disable CA2000 // disposed in finally below
@@ -474,6 +474,7 @@ static class Program
             tripwire = new { on = settings.Current.RansomTripwire, armed = extras.Tripwire.Armed, trips = extras.Tripwire.Trips.ToList() },
             phone = settings.Current.PhoneAlerts,
             autoUpdate = settings.Current.AutoUpdate,
+            speedStage = SpeedStage,
         }, WebJson));
         // Speed-test history for the Tools tab.
         app.MapGet("/api/tools/speed/history", () => Results.Json(SpeedTest.History(), WebJson));

@@ -83,9 +83,9 @@ public sealed class LanDevice(IPAddress ip, ulong mac, DateTime firstSeen)
 }
 
 /// <summary>One run of the app, as kept in the game history.</summary>
-public sealed record GameSession(string Game, DateTime Start, DateTime End, long Seconds,
-    double? RouterAvgMs, double? RouterPeakMs, double? InternetAvgMs, double? InternetPeakMs,
-    double? GameAvgMs, double? GamePeakMs, int Marks, int Freezes, string Verdict, string Data);
+public sealed record GameSession(string Game, DateTime Started, DateTime Ended, long DurationSec,
+    double? RouterAvg, double? RouterPeak, double? InternetAvg, double? InternetPeak,
+    double? GameAvg, double? GamePeak, int LagMarks, int Freezes, string Verdict, string Data);
 
 public static class IpUtil
 {

@@ -438,7 +438,7 @@ public sealed partial class PacketAnalyzer : IDisposable
                         rx = p.RxAvg,
                         tx = p.TxAvg,
                         host,
-                        role = Role(p, geo, host, game.Ip),
+                        role = Role(p, geo, host, game.Server),
                         country = geo?.Country,
                         countryCode = geo?.CountryCode,
                         isp = geo?.Isp ?? geo?.Org,

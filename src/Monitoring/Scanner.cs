@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using WeldaDor.ThreatDb;
 
 namespace WeldaDor.Monitoring;
 
@@ -230,7 +229,7 @@ public sealed class Scanner
         }
 
         // ---- A program.
-        var (status, _, _) = Signature.Check(path);
+        var (status, _) = Signature.Check(path);
         if (status == SignatureStatus.Signed) return null;
 
         if (status == SignatureStatus.Invalid && (hidden || intemp))

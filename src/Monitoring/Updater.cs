@@ -11,7 +11,7 @@ namespace WeldaDor.Monitoring;
 // build, verifies it against the published hash and installs it on its own.
 public sealed class Updater : IDisposable
 {
-    const string Site = "https://updates.example";
+    static string Site => Environment.GetEnvironmentVariable("CHROMA_UPDATE_URL") ?? "https://updates.example";
 
     static readonly HttpClient Http = new()
     {

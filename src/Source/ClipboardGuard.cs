@@ -37,7 +37,7 @@ public sealed class ClipboardGuard : IDisposable
         _alerts = alerts;
         // Windows Forms clipboard access needs an STA thread.
         _thread = new Thread(Loop) { IsBackground = true, Name = "clipboard guard" };
-        _thread.SetApartmentState(ApartmentState.STA);
+        _thread.TrySetApartmentState(ApartmentState.STA);
         _thread.Start();
     }
 

@@ -20,7 +20,8 @@ public static class DnsBench
             .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
             .SelectMany(n => n.GetIPProperties().DnsAddresses).Where(a => a.AddressFamily == AddressFamily.InterNetwork)
             .Select(a => a.ToString()).Distinct().ToList();
-        var publicDns = new[]
+        var publicDns = Environment.GetEnvironmentVariable("CHROMA_DNS_SERVERS")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(ip => (Name: ip, Ips: new[] { ip })).ToArray() ?? new[]
         {
             (Name: "Cloudflare", Ips: new[] { "1.1.1.1", "1.0.0.1" }),
             (Name: "Google",     Ips: new[] { "8.8.8.8", "8.8.4.4" }),

@@ -111,7 +111,7 @@ public sealed class LatencyProbe : IDisposable
         catch (OperationCanceledException) { }
     }
 
-    static readonly IPAddress InternetTarget = IPAddress.Parse("1.1.1.1");
+    static readonly IPAddress InternetTarget = IPAddress.Parse(Environment.GetEnvironmentVariable("CHROMA_PING_TARGET") ?? "1.1.1.1");
 
     static async Task PingAsync(PingTarget target)
     {

@@ -29,7 +29,7 @@ public static class RegionPing
                     using var tcp = new TcpClient();
                     using var cts = new CancellationTokenSource(2500);
                     var sw = Stopwatch.StartNew();
-                    await tcp.ConnectAsync("dynamodb." + r.Region + ".amazonaws.com", 443, cts.Token);
+                    await tcp.ConnectAsync(Environment.GetEnvironmentVariable("CHROMA_REGION_HOST") ?? "dynamodb." + r.Region + ".amazonaws.com", 443, cts.Token);
                     times.Add(sw.Elapsed.TotalMilliseconds);
                 }
                 catch { }

@@ -33,7 +33,7 @@ public static class BreachCheck
         try
         {
             using var res = await Http.GetAsync(
-                "https://api.xposedornot.com/v1/breach-analytics?email=" + Uri.EscapeDataString(email));
+                (Environment.GetEnvironmentVariable("CHROMA_BREACH_URL") ?? "https://api.xposedornot.com") + "/v1/breach-analytics?email=" + Uri.EscapeDataString(email));
             if (res.StatusCode == HttpStatusCode.NotFound) return Clear();
             if (res.StatusCode == HttpStatusCode.TooManyRequests)
                 return new { error = "The breach database is busy. Try again in a minute." };
@@ -149,7 +149,7 @@ public static class BreachCheck
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get,
-                "https://api.pwnedpasswords.com/range/" + prefix);
+                (Environment.GetEnvironmentVariable("CHROMA_PWNED_URL") ?? "https://api.pwnedpasswords.com") + "/range/" + prefix);
             // Dummied-up responses, so an observer can't count how many real ones pass by.
             req.Headers.Add("Add-Padding", "true");
             using var res = await Http.SendAsync(req);

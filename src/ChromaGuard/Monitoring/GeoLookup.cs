@@ -8,7 +8,7 @@ namespace WeldaDor.Monitoring;
 /// Lazy, batched ip-api.com lookups; callers never wait on the network.
 public sealed class GeoLookup : IDisposable
 {
-    const string Endpoint = "http://ip-api.com/batch?fields=status,query,country,countryCode,isp,org,hosting,proxy,mobile";
+    static readonly string Endpoint = (Environment.GetEnvironmentVariable("CHROMA_GEO_URL") ?? "http://ip-api.com") + "/batch?fields=status,query,country,countryCode,isp,org,hosting,proxy,mobile";
     readonly SettingsStore _settings;
     readonly ConcurrentDictionary<IPAddress, GeoInfo?> _cache = new(); // null value = lookup pending
     readonly ConcurrentQueue<IPAddress> _pending = new();

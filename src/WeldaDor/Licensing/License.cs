@@ -294,7 +294,7 @@ public sealed class LicenseClient : IDisposable
                 .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             windows = key?.GetValue("MachineGuid") as string;
         }
-        catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException) { }
+        catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException) { }
         var raw = "WeldaDor-device|" + (windows ?? Environment.MachineName);
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw))).ToLowerInvariant();
     }

@@ -70,7 +70,7 @@ public sealed class NdisCapture : IDisposable
         catch (Exception e)
         {
             Error = e.Message;
-            _session?.Dispose();
+            try { _session?.Dispose(); } catch (DllNotFoundException) { } // no ETW on this OS: stopping throws too
             _session = null;
             return false;
         }

@@ -21,7 +21,7 @@ public static class Bufferbloat
             try
             {
                 // Cloudflare's public speed-test download endpoint.
-                var stream = await (await http.GetAsync("https://speed.cloudflare.com/__down?bytes=100000000",
+                var stream = await (await http.GetAsync((Environment.GetEnvironmentVariable("CHROMA_SPEED_URL") ?? "https://speed.cloudflare.com") + "/__down?bytes=100000000",
                     HttpCompletionOption.ResponseHeadersRead, cts.Token)).Content.ReadAsStreamAsync(cts.Token);
                 var buf = new byte[81920];
                 while (await stream.ReadAsync(buf, cts.Token) > 0) { } // just keep bytes flowing
@@ -54,7 +54,7 @@ public static class Bufferbloat
         {
             try
             {
-                var reply = await ping.SendPingAsync("1.1.1.1", 1000);
+                var reply = await ping.SendPingAsync(Environment.GetEnvironmentVariable("CHROMA_PING_TARGET") ?? "1.1.1.1", 1000);
                 if (reply.Status == IPStatus.Success) list.Add(reply.RoundtripTime);
             }
             catch { }

@@ -1,0 +1,191 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using WeldaDor.Monitoring;
+
+namespace ChromaGuard.Tests;
+
+public class ProtectionTests
+{
+    /// <summary>The protection code reads the user's folders (Downloads, app data) once, into statics:
+    /// point them at a temp home before any test code runs, so no test touches the real one.</summary>
+    [ModuleInitializer]
+    internal static void TempHome()
+    {
+        var home = Directory.CreateTempSubdirectory("cg-test-home").FullName;
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(home, true); } catch (IOException) { } };
+    }
+
+    static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+    static string Folder(params string[] parts) => Directory.CreateDirectory(Path.Combine(parts)).FullName;
+    static string Plant(string dir, string name, string text = "x") { var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p; }
+    static async Task<string?> Error(Task<HttpResponseMessage> post) =>
+        JsonDocument.Parse(await (await post).Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString();
+
+    [Fact]
+    public async Task ProtectionTabAnswersItsCouldntCheckPathsAndGatedCallsTheGate()
+    {
+        await using var app = await AppHost.StartAsync();
+        await app.PostAsync("api/license/free");
+
+        Assert.Equal("unknown", (await app.JsonAsync("api/protection")).GetProperty("verdict").GetString());
+        var checks = (await app.JsonAsync("api/protection/checks")).EnumerateArray().ToList();
+        Assert.Equal(["firewall", "defender", "uac", "updates", "rdp", "smb1"], checks.Select(c => c.GetProperty("id").GetString()));
+        Assert.All(checks, c =>
+        {
+            Assert.Equal("unknown", c.GetProperty("severity").GetString());
+            Assert.StartsWith("Couldn't read", c.GetProperty("why").GetString());
+        });
+
+        Assert.Equal(0, (await app.JsonAsync("api/protection/startup")).GetArrayLength());
+        Assert.StartsWith("Couldn't change it", await Error(app.PostAsync("api/protection/startup", new { where = "user", name = "Updater", enabled = false })));
+        Assert.Equal("That isn't a startup location.", await Error(app.PostAsync("api/protection/startup", new { where = "elsewhere", name = "Updater", enabled = true })));
+
+        foreach (var gated in new[] { "api/protection/browsers", "api/protection/processes" })
+            Assert.Equal("This needs Chroma Guard Plus.", (await app.JsonAsync(gated)).GetProperty("error").GetString());
+        Assert.False((await app.JsonAsync("api/protection/watch")).GetProperty("watching").GetBoolean());
+        Assert.Equal("This needs Chroma Guard Plus.", await Error(app.PostAsync("api/protection/watch/true")));
+    }
+
+    [Fact]
+    public async Task QuickScanFindsAPlantedDisguisedProgramThenQuarantineRestoreAndDeleteForever()
+    {
+        await using var app = new AppHost();
+        var bait = Plant(Folder(app.Home, "Downloads"), "invoice.pdf.exe", "MZ");
+        var quarantine = Path.Combine(Folder(app.Home, ".local", "share"), "ChromaGuard", "Quarantine");   // .NET names no missing app-data folder
+        await app.LaunchAsync();
+        await app.PostAsync("api/license/free");
+
+        Assert.Equal("This needs Chroma Guard Plus.", await Error(app.PostAsync("api/scanner/start/deep")));
+        Assert.Null(await Error(app.PostAsync("api/scanner/start/quick")));
+        var view = await app.JsonAsync("api/scanner");
+        for (var i = 0; i < 300 && view.GetProperty("state").GetString() == "running"; i++)
+        { await Task.Delay(200); view = await app.JsonAsync("api/scanner"); }
+        Assert.Equal("done", view.GetProperty("state").GetString());
+        var hit = view.GetProperty("hits").EnumerateArray().Single(h => h.GetProperty("path").GetString() == bait);
+        Assert.Equal("bad", hit.GetProperty("severity").GetString());
+        Assert.Equal("Disguise", hit.GetProperty("category").GetString());
+
+        async Task<string> Quarantine()
+        {
+            Assert.Null(await Error(app.PostAsync("api/scanner/quarantine", new { path = bait })));
+            Assert.False(File.Exists(bait));
+            var item = (await app.JsonAsync("api/scanner")).GetProperty("quarantine").EnumerateArray().Single();
+            Assert.Equal(bait, item.GetProperty("originalPath").GetString());
+            return item.GetProperty("id").GetString()!;
+        }
+        Assert.Null(await Error(app.PostAsync($"api/scanner/restore/{await Quarantine()}")));
+        Assert.Equal("MZ", File.ReadAllText(bait));
+        Assert.Null(await Error(app.PostAsync($"api/scanner/delete/{await Quarantine()}")));
+        Assert.Equal(0, (await app.JsonAsync("api/scanner")).GetProperty("quarantine").GetArrayLength());
+        Assert.False(File.Exists(bait));
+        Assert.Empty(Directory.GetFiles(quarantine, "*.quarantined"));
+    }
+
+    [Fact]
+    public async Task FolderWatchAlertsOnANewRiskyFileInDownloadsAndLogsIt()
+    {
+        var downloads = Folder(Home, "Downloads");
+        var alerts = new AlertLog();
+        using var watch = new FolderWatch(alerts);
+        watch.Start();
+        Assert.True(watch.Running);
+        Plant(downloads, "notes.txt");
+        Plant(downloads, "holiday.jpg.scr");
+        for (var i = 0; i < 100 && watch.Caught.Count == 0; i++) await Task.Delay(100);
+
+        var alert = Assert.Single(alerts.Recent(50), a => a.Message.Contains("\"holiday.jpg.scr\""));
+        Assert.Equal("bad", alert.Severity);
+        Assert.Single(watch.Caught);
+        Assert.Contains(Report.Recent("watch", 10), e => e.Detail == "holiday.jpg.scr");   // the weekly report's "malicious" count
+        watch.Stop();
+        Assert.False(watch.Running);
+    }
+
+    [Fact]
+    public void InspectFlagsDisguisesStartupScriptsAndHiddenOrTempProgramsOnly()
+    {
+        var dir = Folder(Home, "inspect");   // inside Temp (the temp home), not Temp itself
+        Assert.Null(Scanner.Inspect(Plant(dir, "invoice.pdf"), false));
+        Assert.Equal("Disguise", Scanner.Inspect(Plant(dir, "invoice.pdf  .exe"), false)?.Category);
+        Assert.Equal("Disguise", Scanner.Inspect(Plant(dir, "holiday\u202Egnp.scr"), false)?.Category);
+
+        var script = Plant(dir, "update.bat");
+        Assert.Equal("Persistence", Scanner.Inspect(script, startup: true)?.Category);
+        Assert.Null(Scanner.Inspect(script, startup: false));
+
+        Assert.Equal("Hidden program", Scanner.Inspect(Plant(dir, ".helper.exe"), false)?.Title);
+        Assert.Equal("New unsigned program in Temp", Scanner.Inspect(Plant(dir, "helper.exe"), false)?.Title);
+    }
+
+    [Fact]
+    public void QuarantineIndexSurvivesConflictsUnknownIdsAndCorruption()
+    {
+        var scanner = new Scanner();
+        var file = Plant(Folder(Home, "q"), "tool.exe", "first");
+        Assert.Equal("That file isn't there any more.", scanner.Quarantine(file + ".gone"));
+        Assert.Null(scanner.Quarantine(file));
+        var id = JsonSerializer.SerializeToElement(Scanner.QuarantineList().Single()).GetProperty("id").GetString()!;
+
+        File.WriteAllText(file, "second");
+        Assert.Equal("A file with that name is already back in its folder.", scanner.Restore(id));
+        Assert.Equal("second", File.ReadAllText(file));
+        File.Delete(file);
+        Assert.Null(scanner.Restore(id));
+        Assert.Equal("first", File.ReadAllText(file));
+        Assert.Equal("That item isn't in quarantine.", scanner.Restore(id));
+        Assert.Equal("That item isn't in quarantine.", scanner.DeleteForever(id));
+
+        Assert.Null(scanner.Quarantine(file));
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ChromaGuard", "Quarantine");
+        File.WriteAllText(Path.Combine(dir, "index.json"), "{not json");
+        Assert.Empty(Scanner.QuarantineList());
+    }
+
+    [Fact]
+    public void BrowserCheckJudgesExtensionsByWhereTheyCameFromAndWhatTheyMayDo()
+    {
+        var exts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Google", "Chrome", "User Data", "Default", "Extensions");
+        string Chrome(string id, string manifest) => Plant(Folder(exts, id, "1.0_0"), "manifest.json", manifest);
+        const string store = "\"update_url\":\"https://clients2.google.com/service/update2/crx\"";
+        var coupon = Chrome("coupon", """{"name":"__MSG_appName__","default_locale":"en","permissions":["cookies"],"host_permissions":["<all_urls>"]}""");
+        Plant(Folder(Path.GetDirectoryName(coupon)!, "_locales", "en"), "messages.json", """{"APPNAME":{"message":"Coupon Helper"}}""");
+        Chrome("blocker", "{\"name\":\"Blocker\"," + store + ",\"permissions\":[\"webRequest\",\"<all_urls>\"]}");
+        Chrome("notes", "{\"name\":\"Notes\"," + store + ",\"permissions\":[\"storage\"],\"content_scripts\":[{\"matches\":[\"<all_urls>\"]}]}");
+        Plant(Folder(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Mozilla", "Firefox", "Profiles", "x.default"), "extensions.json", """
+            {"addons":[
+              {"id":"dark@x","type":"extension","location":"app-profile","signedState":2,"defaultLocale":{"name":"Dark"},"userPermissions":{"permissions":["storage"],"origins":[]}},
+              {"id":"raw@x","type":"extension","location":"app-profile","signedState":0,"defaultLocale":{"name":"Raw"},"userPermissions":{"permissions":[],"origins":[]}},
+              {"id":"shot@mozilla.org","type":"extension","location":"app-builtin"}]}
+            """);
+
+        var scan = JsonSerializer.SerializeToElement(BrowserCheck.Scan());
+        var risky = scan.GetProperty("risky").EnumerateArray()
+            .ToDictionary(f => f.GetProperty("Name").GetString()!, f => f.GetProperty("Severity").GetString());
+        Assert.Equal(new Dictionary<string, string?> { ["Coupon Helper (Chrome)"] = "bad", ["Blocker (Chrome)"] = "warn", ["Raw (Firefox)"] = "warn" }, risky);
+        var counts = scan.GetProperty("browsers").EnumerateArray().ToDictionary(b => b.GetProperty("browser").GetString()!, b => b.GetProperty("extensions").GetInt32());
+        Assert.Equal((3, 2, 0), (counts["Chrome"], counts["Firefox"], counts["Edge"]));
+    }
+
+    [Fact]
+    public void SuspiciousProcessesNameDisguisedAndUnsignedProgramsRunningFromDownloads()
+    {
+        var downloads = Folder(Home, "Downloads");
+        var disguised = Path.Combine(downloads, "song.mp3.exe");
+        var plain = Path.Combine(downloads, "helper");
+        File.Copy("/bin/sleep", disguised, true);
+        File.Copy("/bin/sleep", plain, true);
+        using var a = Process.Start(disguised, "30");
+        using var b = Process.Start(plain, "30");
+        try
+        {
+            var found = new Protection().SuspiciousProcesses();
+            Assert.Equal("bad", found.Single(f => f.Path == disguised).Severity);
+            Assert.Equal("warn", found.Single(f => f.Path == plain).Severity);
+        }
+        finally { a.Kill(); b.Kill(); }
+    }
+}
