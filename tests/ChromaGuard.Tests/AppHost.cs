@@ -17,7 +17,12 @@ public sealed class AppHost : IAsyncDisposable
     public Process Process { get; private set; } = null!;
     public string Logs => Path.Combine(Home, "logs");
 
-    public AppHost() => Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/"), Timeout = TimeSpan.FromSeconds(30) };
+    public AppHost()
+    {
+        // .NET answers "" for a data folder that doesn't exist yet; a real home has it.
+        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
+        Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/"), Timeout = TimeSpan.FromSeconds(30) };
+    }
 
     public static async Task<AppHost> StartAsync(params string[] extra)
     {

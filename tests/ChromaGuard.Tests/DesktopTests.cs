@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Windows.Forms;
 using WeldaDor.App;
+using Xunit;
 
 namespace ChromaGuard.Tests;
 

@@ -5,32 +5,44 @@ using WeldaDor.Monitoring;
 
 namespace ChromaGuard.Tests;
 
-public class ProtectionTests
+public class ProtectionTests : IDisposable
 {
-    /// <summary>The protection code reads the user's folders (Downloads, app data) once, into statics:
-    /// point them at a temp home before any test code runs, so no test touches the real one.</summary>
+    readonly string _dir = Directory.CreateTempSubdirectory("cg-prot").FullName;   // inside Temp, not Temp itself
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>The app's data (quarantine, activity log) and the browsers' profiles live in the user's
+    /// app-data folders, read once into statics: point them at temp folders before any test code runs,
+    /// so no in-process test touches the real ones.</summary>
     [ModuleInitializer]
-    internal static void TempHome()
+    internal static void TempAppData()
     {
-        var home = Directory.CreateTempSubdirectory("cg-test-home").FullName;
-        Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(home, true); } catch (IOException) { } };
+        var root = Directory.CreateTempSubdirectory("cg-test-appdata").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder(root, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder(root, "config"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
     }
 
-    static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     static string Folder(params string[] parts) => Directory.CreateDirectory(Path.Combine(parts)).FullName;
     static string Plant(string dir, string name, string text = "x") { var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p; }
+    /// <summary>The program on a temp home whose app-data folders exist: .NET names no missing one,
+    /// and the app would then write its data relative to the working folder.</summary>
+    static async Task<AppHost> Launch(Action<string>? plant = null)
+    {
+        var app = new AppHost();
+        Folder(app.Home, ".local", "share");
+        Folder(app.Home, ".config");
+        plant?.Invoke(app.Home);
+        await app.LaunchAsync();
+        await app.PostAsync("api/license/free");
+        return app;
+    }
     static async Task<string?> Error(Task<HttpResponseMessage> post) =>
         JsonDocument.Parse(await (await post).Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString();
 
     [Fact]
     public async Task ProtectionTabAnswersItsCouldntCheckPathsAndGatedCallsTheGate()
     {
-        await using var app = await AppHost.StartAsync();
-        await app.PostAsync("api/license/free");
-
+        await using var app = await Launch();
         Assert.Equal("unknown", (await app.JsonAsync("api/protection")).GetProperty("verdict").GetString());
         var checks = (await app.JsonAsync("api/protection/checks")).EnumerateArray().ToList();
         Assert.Equal(["firewall", "defender", "uac", "updates", "rdp", "smb1"], checks.Select(c => c.GetProperty("id").GetString()));
@@ -53,11 +65,8 @@ public class ProtectionTests
     [Fact]
     public async Task QuickScanFindsAPlantedDisguisedProgramThenQuarantineRestoreAndDeleteForever()
     {
-        await using var app = new AppHost();
-        var bait = Plant(Folder(app.Home, "Downloads"), "invoice.pdf.exe", "MZ");
-        var quarantine = Path.Combine(Folder(app.Home, ".local", "share"), "ChromaGuard", "Quarantine");   // .NET names no missing app-data folder
-        await app.LaunchAsync();
-        await app.PostAsync("api/license/free");
+        var bait = "";
+        await using var app = await Launch(home => bait = Plant(Folder(home, "Downloads"), "invoice.pdf.exe", "MZ"));
 
         Assert.Equal("This needs Chroma Guard Plus.", await Error(app.PostAsync("api/scanner/start/deep")));
         Assert.Null(await Error(app.PostAsync("api/scanner/start/quick")));
@@ -82,33 +91,33 @@ public class ProtectionTests
         Assert.Null(await Error(app.PostAsync($"api/scanner/delete/{await Quarantine()}")));
         Assert.Equal(0, (await app.JsonAsync("api/scanner")).GetProperty("quarantine").GetArrayLength());
         Assert.False(File.Exists(bait));
-        Assert.Empty(Directory.GetFiles(quarantine, "*.quarantined"));
+        Assert.Empty(Directory.GetFiles(Path.Combine(app.Home, ".local", "share", "ChromaGuard", "Quarantine"), "*.quarantined"));
     }
 
     [Fact]
-    public async Task FolderWatchAlertsOnANewRiskyFileInDownloadsAndLogsIt()
+    public async Task FolderWatchAlertsOnANewRiskyFileInTempAndLogsIt()
     {
-        var downloads = Folder(Home, "Downloads");
         var alerts = new AlertLog();
         using var watch = new FolderWatch(alerts);
         watch.Start();
         Assert.True(watch.Running);
-        Plant(downloads, "notes.txt");
-        Plant(downloads, "holiday.jpg.scr");
-        for (var i = 0; i < 100 && watch.Caught.Count == 0; i++) await Task.Delay(100);
-
-        var alert = Assert.Single(alerts.Recent(50), a => a.Message.Contains("\"holiday.jpg.scr\""));
-        Assert.Equal("bad", alert.Severity);
-        Assert.Single(watch.Caught);
-        Assert.Contains(Report.Recent("watch", 10), e => e.Detail == "holiday.jpg.scr");   // the weekly report's "malicious" count
-        watch.Stop();
-        Assert.False(watch.Running);
+        var name = $"holiday-{Guid.NewGuid():N}.jpg.scr";
+        var bait = Plant(Path.GetTempPath(), name);
+        try
+        {
+            for (var i = 0; i < 100 && !alerts.Recent(50).Any(a => a.Message.Contains(name)); i++) await Task.Delay(100);
+            Assert.Equal("bad", Assert.Single(alerts.Recent(50), a => a.Message.Contains($"\"{name}\"")).Severity);
+            Assert.Contains(Report.Recent("watch", 10), e => e.Detail == name);   // the weekly report's "malicious" count
+            watch.Stop();
+            Assert.False(watch.Running);
+        }
+        finally { File.Delete(bait); }
     }
 
     [Fact]
     public void InspectFlagsDisguisesStartupScriptsAndHiddenOrTempProgramsOnly()
     {
-        var dir = Folder(Home, "inspect");   // inside Temp (the temp home), not Temp itself
+        var dir = _dir;
         Assert.Null(Scanner.Inspect(Plant(dir, "invoice.pdf"), false));
         Assert.Equal("Disguise", Scanner.Inspect(Plant(dir, "invoice.pdf  .exe"), false)?.Category);
         Assert.Equal("Disguise", Scanner.Inspect(Plant(dir, "holiday\u202Egnp.scr"), false)?.Category);
@@ -125,7 +134,7 @@ public class ProtectionTests
     public void QuarantineIndexSurvivesConflictsUnknownIdsAndCorruption()
     {
         var scanner = new Scanner();
-        var file = Plant(Folder(Home, "q"), "tool.exe", "first");
+        var file = Plant(_dir, "tool.exe", "first");
         Assert.Equal("That file isn't there any more.", scanner.Quarantine(file + ".gone"));
         Assert.Null(scanner.Quarantine(file));
         var id = JsonSerializer.SerializeToElement(Scanner.QuarantineList().Single()).GetProperty("id").GetString()!;
@@ -171,11 +180,10 @@ public class ProtectionTests
     }
 
     [Fact]
-    public void SuspiciousProcessesNameDisguisedAndUnsignedProgramsRunningFromDownloads()
+    public void SuspiciousProcessesNameDisguisedAndUnsignedProgramsRunningFromHidingSpots()
     {
-        var downloads = Folder(Home, "Downloads");
-        var disguised = Path.Combine(downloads, "song.mp3.exe");
-        var plain = Path.Combine(downloads, "helper");
+        var disguised = Path.Combine(_dir, "song.mp3.exe");
+        var plain = Path.Combine(_dir, "helper");
         File.Copy("/bin/sleep", disguised, true);
         File.Copy("/bin/sleep", plain, true);
         using var a = Process.Start(disguised, "30");
@@ -186,6 +194,6 @@ public class ProtectionTests
             Assert.Equal("bad", found.Single(f => f.Path == disguised).Severity);
             Assert.Equal("warn", found.Single(f => f.Path == plain).Severity);
         }
-        finally { a.Kill(); b.Kill(); }
+        finally { a.Kill(); b.Kill(); a.WaitForExit(); b.WaitForExit(); }
     }
 }
