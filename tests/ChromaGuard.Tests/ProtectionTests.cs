@@ -24,13 +24,10 @@ public class ProtectionTests : IDisposable
 
     static string Folder(params string[] parts) => Directory.CreateDirectory(Path.Combine(parts)).FullName;
     static string Plant(string dir, string name, string text = "x") { var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p; }
-    /// <summary>The program on a temp home whose app-data folders exist: .NET names no missing one,
-    /// and the app would then write its data relative to the working folder.</summary>
+    /// <summary>The program on its own temp home, with what the test plants there, in Free mode.</summary>
     static async Task<AppHost> Launch(Action<string>? plant = null)
     {
         var app = new AppHost();
-        Folder(app.Home, ".local", "share");
-        Folder(app.Home, ".config");
         plant?.Invoke(app.Home);
         await app.LaunchAsync();
         await app.PostAsync("api/license/free");
@@ -117,17 +114,16 @@ public class ProtectionTests : IDisposable
     [Fact]
     public void InspectFlagsDisguisesStartupScriptsAndHiddenOrTempProgramsOnly()
     {
-        var dir = _dir;
-        Assert.Null(Scanner.Inspect(Plant(dir, "invoice.pdf"), false));
-        Assert.Equal("Disguise", Scanner.Inspect(Plant(dir, "invoice.pdf  .exe"), false)?.Category);
-        Assert.Equal("Disguise", Scanner.Inspect(Plant(dir, "holiday\u202Egnp.scr"), false)?.Category);
+        Assert.Null(Scanner.Inspect(Plant(_dir, "invoice.pdf"), false));
+        Assert.Equal("Disguise", Scanner.Inspect(Plant(_dir, "invoice.pdf  .exe"), false)?.Category);
+        Assert.Equal("Disguise", Scanner.Inspect(Plant(_dir, "holiday\u202Egnp.scr"), false)?.Category);
 
-        var script = Plant(dir, "update.bat");
+        var script = Plant(_dir, "update.bat");
         Assert.Equal("Persistence", Scanner.Inspect(script, startup: true)?.Category);
         Assert.Null(Scanner.Inspect(script, startup: false));
 
-        Assert.Equal("Hidden program", Scanner.Inspect(Plant(dir, ".helper.exe"), false)?.Title);
-        Assert.Equal("New unsigned program in Temp", Scanner.Inspect(Plant(dir, "helper.exe"), false)?.Title);
+        Assert.Equal("Hidden program", Scanner.Inspect(Plant(_dir, ".helper.exe"), false)?.Title);
+        Assert.Equal("New unsigned program in Temp", Scanner.Inspect(Plant(_dir, "helper.exe"), false)?.Title);
     }
 
     [Fact]
