@@ -35,8 +35,8 @@ public sealed class AppHost : IAsyncDisposable
     {
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ChromaGuard.dll"));
-        foreach (var a in new[] { "--headless", "--no-elevate", "--port", Port.ToString(), "--logs", Logs,
-                     "--license-server", "http://127.0.0.1:9/" }.Concat(extra))
+        foreach (var a in extra.Concat(["--headless", "--no-elevate", "--port", Port.ToString(), "--logs", Logs,
+                     "--license-server", "http://127.0.0.1:9/"]))   // the program reads the first of each
             psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = Home;
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
