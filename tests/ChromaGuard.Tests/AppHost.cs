@@ -41,6 +41,7 @@ public sealed class AppHost : IAsyncDisposable
         psi.Environment["HOME"] = Home;
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+        psi.Environment["CHROMA_PING_TARGET"] = "127.0.0.1";   // LatencyProbe's 1.1.1.1, pointed at this machine
         psi.Environment["PATH"] = Path.Combine(Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         Process = Process.Start(psi)!;
         Process.OutputDataReceived += (_, _) => { };
