@@ -325,5 +325,5 @@ public static class ThreatHunter
     private static bool Has(string text, string[] any) => any.Any(s => text.Contains(s, StringComparison.OrdinalIgnoreCase));
     private static int Count(string text, string[] any) => any.Count(s => text.Contains(s, StringComparison.OrdinalIgnoreCase));
 
-    private static string Category(string family) => family.Contains("grab", StringComparison.OrdinalIgnoreCase) || family.Contains("steal", StringComparison.OrdinalIgnoreCase) || family is "RedLine" or "Raccoon" or "PySilon" or "Lumma" or "Vidar" or "Empyrean" or "W4SP" ? "Stealer" : "RAT";
+    private static string Category(string family) => family.Contains("grab", StringComparison.OrdinalIgnoreCase) || family.Contains("steal", StringComparison.OrdinalIgnoreCase) || family is "RedLine" or "Raccoon" or "PySilon" or "LummaC2" or "Vidar" or "Empyrean" or "W4SP" ? "Stealer" : "RAT";
 }

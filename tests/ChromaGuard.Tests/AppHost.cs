@@ -16,6 +16,9 @@ public sealed class AppHost : IAsyncDisposable
     public readonly HttpClient Http;
     public Process Process { get; private set; } = null!;
     public string Logs => Path.Combine(Home, "logs");
+    /// <summary>The program file to start instead of `dotnet ChromaGuard.dll`, and settings for its environment.</summary>
+    public string? Exe { get; init; }
+    public Dictionary<string, string> Env { get; } = new();
 
     public AppHost()
     {
@@ -33,8 +36,8 @@ public sealed class AppHost : IAsyncDisposable
 
     public async Task LaunchAsync(params string[] extra)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ChromaGuard.dll"));
+        var psi = new ProcessStartInfo(Exe ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        if (Exe is null) psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ChromaGuard.dll"));
         foreach (var a in extra.Concat(["--headless", "--no-elevate", "--port", Port.ToString(), "--logs", Logs,
                      "--license-server", "http://127.0.0.1:9/"]))   // the program reads the first of each
             psi.ArgumentList.Add(a);
@@ -42,6 +45,7 @@ public sealed class AppHost : IAsyncDisposable
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         psi.Environment["CHROMA_PING_TARGET"] = "127.0.0.1";   // LatencyProbe's 1.1.1.1, pointed at this machine
+        foreach (var (k, v) in Env) psi.Environment[k] = v;
         psi.Environment["PATH"] = Path.Combine(Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         Process = Process.Start(psi)!;
         Process.OutputDataReceived += (_, _) => { };
@@ -101,7 +105,7 @@ public sealed class AppHost : IAsyncDisposable
         try { Directory.Delete(Home, true); } catch (IOException) { }
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
