@@ -34,6 +34,16 @@ public sealed class AppHost : IAsyncDisposable
         return host;
     }
 
+    /// <summary>Launches the program, after <paramref name="plant"/> puts files in its home, and picks Free mode.</summary>
+    public static async Task<AppHost> StartFreeAsync(Action<string>? plant = null, AppHost? host = null)
+    {
+        host ??= new AppHost();
+        plant?.Invoke(host.Home);
+        await host.LaunchAsync();
+        await host.PostAsync("api/license/free");
+        return host;
+    }
+
     public async Task LaunchAsync(params string[] extra)
     {
         var psi = new ProcessStartInfo(Exe ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -69,6 +79,9 @@ public sealed class AppHost : IAsyncDisposable
         req.Headers.Add("X-Chroma", "1");
         return Http.SendAsync(req);
     }
+
+    public async Task<JsonElement> PostJsonAsync(string path, object? body = null) =>
+        JsonDocument.Parse(await (await PostAsync(path, body)).Content.ReadAsStringAsync()).RootElement;
 
     public async Task<JsonElement> JsonAsync(string path) =>
         JsonDocument.Parse(await Http.GetStringAsync(path)).RootElement;

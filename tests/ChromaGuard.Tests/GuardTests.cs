@@ -27,26 +27,18 @@ public class GuardTests : IDisposable
 
     static JsonElement Json(object? o) => JsonSerializer.SerializeToElement(o);
     static string? Str(JsonElement e, string name) => e.GetProperty(name).GetString();
-    static async Task<AppHost> Free(AppHost? app = null)
-    {
-        await (app ??= new AppHost()).LaunchAsync();
-        await app.PostAsync("api/license/free");
-        return app;
-    }
-    static async Task<JsonElement> Post(AppHost app, string path, object? body = null) =>
-        JsonDocument.Parse(await (await app.PostAsync(path, body)).Content.ReadAsStringAsync()).RootElement;
     string Plant(string name, string text) { var p = Path.Combine(_dir, name); File.WriteAllText(p, text + "\n" + new string('#', 64)); return p; }
 
     [Fact]
     public async Task BreachEmailAndUpdateAreLookedUpOnTheServices()
     {
         _ = StubServices.Url;   // the program inherits CHROMA_ settings for it
-        await using var app = await Free();
-        var hit = await Post(app, "api/breach/email", new { value = "alex@example.com" });
+        await using var app = await AppHost.StartFreeAsync();
+        var hit = await app.PostJsonAsync("api/breach/email", new { value = "alex@example.com" });
         Assert.True(hit.GetProperty("found").GetBoolean());
         Assert.Equal(["LootShop", "PixelForum"], hit.GetProperty("breaches").EnumerateArray().Select(b => Str(b, "name")));
 
-        var update = await Post(app, "api/update/check");
+        var update = await app.PostJsonAsync("api/update/check");
         Assert.Equal(("1.0.1", "available"), (Str(update, "latest"), Str(update, "state")));
         Assert.Equal(File.ReadAllText(Path.Combine(StubServices.Data, "update", "patch-notes.md")), await app.Http.GetStringAsync("api/update/notes"));
     }
@@ -55,8 +47,8 @@ public class GuardTests : IDisposable
     public async Task LinkCheckFollowsARedirectToALookalike()
     {
         var link = StubServices.Url.Replace("127.0.0.1", "localhost") + "/r?to=https://steamcomunity.com/gift";
-        await using var app = await Free();
-        var r = await Post(app, "api/links/check", new { value = link });
+        await using var app = await AppHost.StartFreeAsync();
+        var r = await app.PostJsonAsync("api/links/check", new { value = link });
         Assert.Equal(("bad", 1, "steamcomunity.com"), (Str(r, "verdict"), r.GetProperty("redirects").GetInt32(), Str(r, "finalHost")));
         Assert.Contains(r.GetProperty("findings").EnumerateArray(), f => Str(f, "text")!.StartsWith("steamcomunity.com is a misspelling of Steamcommunity"));
     }
@@ -83,10 +75,10 @@ public class GuardTests : IDisposable
     [Fact]
     public async Task GatedGuardControlsChangeNothing()
     {
-        await using var app = await Free();
+        await using var app = await AppHost.StartFreeAsync();
         foreach (var (path, tier) in new[] { ("breach/password", "Plus"), ("mods/scan", "Plus"), ("guard/clipboard/false", "Plus"), ("guard/tripwire/true", "Plus"),
                      ("guard/phone/true", "Pro"), ("guard/phone/test", "Pro") })
-            Assert.Equal($"This needs Chroma Guard {tier}.", Str(await Post(app, "api/" + path, new { value = _dir }), "error"));
+            Assert.Equal($"This needs Chroma Guard {tier}.", Str(await app.PostJsonAsync("api/" + path, new { value = _dir }), "error"));
         var live = await app.JsonAsync("api/guard/live");
         var clip = live.GetProperty("clipboard");   // still on, held off by the gate
         Assert.Equal((true, false), (clip.GetProperty("on").GetBoolean(), clip.GetProperty("active").GetBoolean()));
@@ -96,10 +88,10 @@ public class GuardTests : IDisposable
     [Fact]
     public async Task CamMicStopClosesThatPathOnly()
     {
-        await using var app = await Free();
+        await using var app = await AppHost.StartFreeAsync();
         Assert.True((await app.JsonAsync("api/tools/state")).GetProperty("cammic").GetProperty("on").GetBoolean());
         var exe = Path.Combine(_dir, "cam");
-        async Task<string?> Stop() => Str(await Post(app, "api/cammic/stop", new { value = exe }), "error");
+        async Task<string?> Stop() => Str(await app.PostJsonAsync("api/cammic/stop", new { value = exe }), "error");
         File.Copy("/bin/sleep", exe);
         Assert.Equal("It isn't running any more.", await Stop());
         using var other = Process.Start("/bin/sleep", "30");
@@ -187,12 +179,12 @@ public class GuardTests : IDisposable
         site.Start();
         _ = Task.Run(async () => { while (await site.GetContextAsync() is { } c)
             c.Response.Close(c.Request.Url!.AbsolutePath == "/version.json" ? System.Text.Encoding.UTF8.GetBytes(release) : [1, 2], false); });
-        await using var app = await Free(new AppHost { Exe = exe, Env = { ["CHROMA_UPDATE_URL"] = site.Prefixes.First().TrimEnd('/') } });
+        await using var app = await AppHost.StartFreeAsync(host: new AppHost { Exe = exe, Env = { ["CHROMA_UPDATE_URL"] = site.Prefixes.First().TrimEnd('/') } });
         var current = Str((await app.JsonAsync("api/update")).GetProperty("info"), "current");
         async Task<string?> Check(string? version, string sha, string field = "tampered")
         {
             release = JsonSerializer.Serialize(new { version, sha256 = sha });
-            var view = await Post(app, "api/update/check");
+            var view = await app.PostJsonAsync("api/update/check");
             return Str(field == "tampered" ? await app.JsonAsync("api/license") : view, field);
         }
         var zeros = new string('0', 64);
@@ -203,7 +195,7 @@ public class GuardTests : IDisposable
         Assert.Equal(refused, await Check("9.9.9", zeros, "error"));   // kept up to date by default: installed at once
         await app.PostAsync("api/guard/autoupdate/false");
         Assert.False((await app.JsonAsync("api/update")).GetProperty("auto").GetBoolean());
-        Assert.Equal(refused, Str(await Post(app, "api/update/install"), "error"));
+        Assert.Equal(refused, Str(await app.PostJsonAsync("api/update/install"), "error"));
     }
 }
 

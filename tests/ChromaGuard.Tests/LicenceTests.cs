@@ -45,14 +45,12 @@ public class LicenceTests
         try
         {
             await using var app = await AppHost.StartAsync("--license-server", url);
-            var res = await app.PostAsync("api/license/activate", new { key = "CG-FORGED" });
-            var card = JsonDocument.Parse(await res.Content.ReadAsStringAsync()).RootElement;
+            var card = await app.PostJsonAsync("api/license/activate", new { key = "CG-FORGED" });
             Assert.Equal("unlicensed", card.GetProperty("state").GetString());
             Assert.Equal("tampered", card.GetProperty("reason").GetString());
             Assert.Equal("free", card.GetProperty("tier").GetString());
 
-            var gated = await app.PostAsync("api/tools/regions");
-            Assert.Equal("pro", JsonDocument.Parse(await gated.Content.ReadAsStringAsync()).RootElement.GetProperty("need").GetString());
+            Assert.Equal("pro", (await app.PostJsonAsync("api/tools/regions")).GetProperty("need").GetString());
         }
         finally { server.Stop(); }
     }
@@ -61,11 +59,11 @@ public class LicenceTests
     public async Task WithNoServerActivationAndBuyingSayTheyCouldNotReachIt()
     {
         await using var app = await AppHost.StartAsync();
-        var card = JsonDocument.Parse(await (await app.PostAsync("api/license/activate", new { key = "CG-ANY" })).Content.ReadAsStringAsync()).RootElement;
+        var card = await app.PostJsonAsync("api/license/activate", new { key = "CG-ANY" });
         Assert.Equal("offline", card.GetProperty("reason").GetString());
         Assert.True(card.GetProperty("offline").GetBoolean());
 
-        var buy = JsonDocument.Parse(await (await app.PostAsync("api/buy", new { tier = "pro", period = "month" })).Content.ReadAsStringAsync()).RootElement;
+        var buy = await app.PostJsonAsync("api/buy", new { tier = "pro", period = "month" });
         Assert.False(buy.GetProperty("opened").GetBoolean());
         Assert.Equal("Couldn't reach the Chroma server.", buy.GetProperty("error").GetString());
     }

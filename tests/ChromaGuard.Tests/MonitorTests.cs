@@ -11,17 +11,11 @@ public class MonitorTests
     internal static JsonElement[] Items(JsonElement e, string name) => e.GetProperty(name).EnumerateArray().ToArray();
     internal static string? Text(JsonElement e, string name) => e.GetProperty(name).GetString();
 
-    internal static async Task<AppHost> Free()
-    {
-        var app = await AppHost.StartAsync();
-        await app.PostAsync("api/license/free");
-        return app;
-    }
 
     [Fact]
     public async Task LimitedModeStreamsUdpOpenOnEveryInterfaceItsNotesAndHistory()
     {
-        await using var app = await Free();
+        await using var app = await AppHost.StartFreeAsync();
         using var any = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
         using var loopback = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         int anyPort = ((IPEndPoint)any.Client.LocalEndPoint!).Port, loopPort = ((IPEndPoint)loopback.Client.LocalEndPoint!).Port;
@@ -48,7 +42,7 @@ public class MonitorTests
     [Fact]
     public async Task PinnedGameShowsOnTheStreamUntilClearedAndAutoTurnsDetectionBackOn()
     {
-        await using var app = await Free();
+        await using var app = await AppHost.StartFreeAsync();
         var me = Environment.ProcessId;
         Assert.Equal(HttpStatusCode.NoContent, (await app.PostAsync($"api/game/{me}")).StatusCode);
         var pinned = await app.StreamUntilAsync(m => Snapshot(m) && m.GetProperty("game").ValueKind == JsonValueKind.Object);
@@ -72,7 +66,7 @@ public class MonitorTests
     [Fact]
     public async Task PreferencesAreSavedAndBadNamesValuesAndIdsRefused()
     {
-        await using var app = await Free();
+        await using var app = await AppHost.StartFreeAsync();
         Assert.Equal(HttpStatusCode.NoContent, (await app.PostAsync("api/settings/geo/true")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await app.PostAsync("api/settings/volume/true")).StatusCode);
         await app.StreamUntilAsync(m => Snapshot(m) && m.GetProperty("settings").GetProperty("geoLookup").GetBoolean());
@@ -95,7 +89,7 @@ public class MonitorTests
     [Fact]
     public async Task PacketLossFollowsThePingTargets()
     {
-        await using var app = await Free();
+        await using var app = await AppHost.StartFreeAsync();
         JsonElement[] targets = [];
         for (var i = 0; i < 100; i++)
         {
@@ -117,7 +111,7 @@ public class SessionLifetimeTests
     [Fact]
     public async Task KeptSessionLeavesSummaryAndHistoryMarkedLagIncludedShortUnkeptOneLeavesNothing()
     {
-        await using var app = await MonitorTests.Free();
+        await using var app = await AppHost.StartFreeAsync();
         Assert.Equal(HttpStatusCode.NoContent, (await app.PostAsync("api/logs/keep/true")).StatusCode);
         var logs = await app.JsonAsync("api/logs");
         var kept = MonitorTests.Text(logs, "folder")!;

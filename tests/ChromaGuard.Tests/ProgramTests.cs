@@ -21,7 +21,7 @@ public class ProgramTests
         try
         {
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var free = JsonDocument.Parse(await (await app.PostAsync("api/license/free")).Content.ReadAsStringAsync()).RootElement;
+            var free = await app.PostJsonAsync("api/license/free");
             Assert.True(free.GetProperty("free").GetBoolean());
 
             var snap = await app.StreamUntilAsync(m => Snapshot(m) && m.GetProperty("listening").EnumerateArray()

@@ -24,22 +24,13 @@ public class ProtectionTests : IDisposable
 
     static string Folder(params string[] parts) => Directory.CreateDirectory(Path.Combine(parts)).FullName;
     static string Plant(string dir, string name, string text = "x") { var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p; }
-    /// <summary>The program on its own temp home, with what the test plants there, in Free mode.</summary>
-    static async Task<AppHost> Launch(Action<string>? plant = null)
-    {
-        var app = new AppHost();
-        plant?.Invoke(app.Home);
-        await app.LaunchAsync();
-        await app.PostAsync("api/license/free");
-        return app;
-    }
     static async Task<string?> Error(Task<HttpResponseMessage> post) =>
         JsonDocument.Parse(await (await post).Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString();
 
     [Fact]
     public async Task ProtectionTabAnswersItsCouldntCheckPathsAndGatedCallsTheGate()
     {
-        await using var app = await Launch();
+        await using var app = await AppHost.StartFreeAsync();
         Assert.Equal("unknown", (await app.JsonAsync("api/protection")).GetProperty("verdict").GetString());
         var checks = (await app.JsonAsync("api/protection/checks")).EnumerateArray().ToList();
         Assert.Equal(["firewall", "defender", "uac", "updates", "rdp", "smb1"], checks.Select(c => c.GetProperty("id").GetString()));
@@ -63,7 +54,7 @@ public class ProtectionTests : IDisposable
     public async Task QuickScanFindsAPlantedDisguisedProgramThenQuarantineRestoreAndDeleteForever()
     {
         var bait = "";
-        await using var app = await Launch(home => bait = Plant(Folder(home, "Downloads"), "invoice.pdf.exe", "MZ"));
+        await using var app = await AppHost.StartFreeAsync(home => bait = Plant(Folder(home, "Downloads"), "invoice.pdf.exe", "MZ"));
 
         Assert.Equal("This needs Chroma Guard Plus.", await Error(app.PostAsync("api/scanner/start/deep")));
         Assert.Null(await Error(app.PostAsync("api/scanner/start/quick")));

@@ -25,17 +25,7 @@ public class ToolsTests
     static JsonElement J(object o) => JsonSerializer.SerializeToElement(o, Web);
     static string? S(JsonElement e, string name) => e.GetProperty(name).GetString();
     static double D(JsonElement e, string name) => e.GetProperty(name).GetDouble();
-    static async Task<JsonElement> Post(AppHost app, string path, object? body = null) =>
-        JsonDocument.Parse(await (await app.PostAsync(path, body)).Content.ReadAsStringAsync()).RootElement;
 
-    static async Task<AppHost> Launch(Action<string>? plant = null)
-    {
-        var app = new AppHost();
-        plant?.Invoke(app.Home);
-        await app.LaunchAsync();
-        await app.PostAsync("api/license/free");
-        return app;
-    }
 
     static Task<string> ActivePlan() =>
         Process.Start(new ProcessStartInfo("powercfg.exe", "/getactivescheme") { RedirectStandardOutput = true })!.StandardOutput.ReadToEndAsync();
@@ -57,12 +47,12 @@ public class ToolsTests
     [Fact]
     public async Task GameModeSwitchesToHighPerformanceAndPutsThePlanBackWhenOffAndOnExit()
     {
-        await using var app = await Launch();
-        Assert.True((await Post(app, "api/tools/gamemode/true")).GetProperty("on").GetBoolean());
+        await using var app = await AppHost.StartFreeAsync();
+        Assert.True((await app.PostJsonAsync("api/tools/gamemode/true")).GetProperty("on").GetBoolean());
         Assert.Contains("(High performance)", await ActivePlan());
-        Assert.Equal("Balanced", S(await Post(app, "api/tools/gamemode/false"), "plan"));
+        Assert.Equal("Balanced", S(await app.PostJsonAsync("api/tools/gamemode/false"), "plan"));
         Assert.Contains("(Balanced)", await ActivePlan());
-        await Post(app, "api/tools/gamemode/true");
+        await app.PostJsonAsync("api/tools/gamemode/true");
         Assert.Equal(0, await app.QuitAsync());
         Assert.Contains("(Balanced)", await ActivePlan());
     }
@@ -70,9 +60,9 @@ public class ToolsTests
     [Fact]
     public async Task TwoSpeedTestsAndAPlanMakeTheHistoryAndTheIspReport()
     {
-        await using var app = await Launch();
+        await using var app = await AppHost.StartFreeAsync();
         (await app.PostAsync("api/tools/isp", new { down = 1, up = 1 })).EnsureSuccessStatusCode();
-        var runs = new[] { await Post(app, "api/tools/speed"), await Post(app, "api/tools/speed") };
+        var runs = new[] { await app.PostJsonAsync("api/tools/speed"), await app.PostJsonAsync("api/tools/speed") };
         Assert.All(runs, r => Assert.True(D(r, "download") > 0 && D(r, "upload") > 0 && D(r, "ping") is >= 0 and < 50));
         var down = runs.Select(r => D(r, "download")).ToList();
         var history = await app.JsonAsync("api/tools/speed/history");  // newest first
@@ -86,8 +76,8 @@ public class ToolsTests
     [Fact]
     public async Task BufferbloatGradesLoopbackAPlusAndLeavesItsStageForThePage()
     {
-        await using var app = await Launch();
-        var r = await Post(app, "api/tools/bloat");
+        await using var app = await AppHost.StartFreeAsync();
+        var r = await app.PostJsonAsync("api/tools/bloat");
         Assert.Equal("A+", S(r, "letter"));  // loopback never queues
         Assert.StartsWith("Your connection stays responsive", S(r, "verdict"));
         Assert.Equal("Measuring ping while your connection is busy…", S(await app.JsonAsync("api/tools/state"), "speedStage"));
@@ -107,9 +97,9 @@ public class ToolsTests
             }
         });
         Environment.SetEnvironmentVariable("CHROMA_DNS_SERVERS", "127.0.0.43");
-        await using (var app = await Launch())
+        await using (var app = await AppHost.StartFreeAsync())
         {
-            var r = await Post(app, "api/tools/dns");
+            var r = await app.PostJsonAsync("api/tools/dns");
             var row = Assert.Single(r.GetProperty("results").EnumerateArray());
             Assert.True(D(row, "fails") == 0 && D(row, "ms") >= 0);
             Assert.StartsWith("127.0.0.43 (127.0.0.43) answered fastest.", S(r, "advice"));
@@ -123,12 +113,12 @@ public class ToolsTests
     [Fact]
     public async Task GatedToolsAnswerTheGateOnFree()
     {
-        await using var app = await Launch();
+        await using var app = await AppHost.StartFreeAsync();
         JsonElement[] answers =
         [
             await app.JsonAsync("api/tools/blocked"), await app.JsonAsync("api/tools/replays"),
-            await Post(app, "api/tools/block", new { path = "/bin/ls", block = true }), await Post(app, "api/tools/wifi"),
-            await Post(app, "api/tools/route", new { value = "127.0.0.1" }), await Post(app, "api/tools/boost/true"),
+            await app.PostJsonAsync("api/tools/block", new { path = "/bin/ls", block = true }), await app.PostJsonAsync("api/tools/wifi"),
+            await app.PostJsonAsync("api/tools/route", new { value = "127.0.0.1" }), await app.PostJsonAsync("api/tools/boost/true"),
         ];
         Assert.All(answers, a => Assert.Equal("This needs Chroma Guard Pro.", S(a, "error")));
     }
@@ -146,7 +136,7 @@ public class ToolsTests
     [Fact]
     public async Task IspVerdictFollowsThePlanThresholds()
     {
-        await using var app = await Launch(home => Plant(home, [Speed(1, 50), Speed(2, 100), Speed(31, 1)]));
+        await using var app = await AppHost.StartFreeAsync(home => Plant(home, [Speed(1, 50), Speed(2, 100), Speed(31, 1)]));
         async Task<JsonElement> With(double plan)
         {
             (await app.PostAsync("api/tools/isp", new { down = plan, up = 10 })).EnsureSuccessStatusCode();
@@ -165,7 +155,7 @@ public class ToolsTests
     [Fact]
     public async Task WeeklyReportSumsTheLastSevenDays()
     {
-        await using var app = await Launch(home => Plant(home,
+        await using var app = await AppHost.StartFreeAsync(home => Plant(home,
             [
                 new(DaysAgo(1), "scan", "quick", 100, 1, 2), new(DaysAgo(2), "scan", "deep", 50, 0, 1), new(DaysAgo(8), "scan", "deep", 9, 9, 9),
                 new(DaysAgo(1), "quarantine", "x.exe"), new(DaysAgo(3), "gamemode", "on"), Speed(1, 50), Speed(2, 100),
@@ -274,7 +264,7 @@ public class ToolsTests
     [Fact]
     public async Task HealthAndServiceStatusAnswerFromThisPc()
     {
-        await using var app = await Launch();
+        await using var app = await AppHost.StartFreeAsync();
         await Task.Delay(2500);  // two samples for CPU
         var h = await app.JsonAsync("api/tools/health");
         Assert.True(D(h, "cpu") is >= 0 and <= 100 && D(h, "ramTotal") >= D(h, "ramUsed"));
