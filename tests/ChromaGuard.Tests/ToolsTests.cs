@@ -124,6 +124,25 @@ public class ToolsTests
     }
 
     [Fact]
+    public async Task RegionPingTimesEachRegionsConnectAndNamesTheClosest()
+    {
+        var regions = new TcpListener(IPAddress.Parse("127.0.0.44"), 443);   // every region's host, as CHROMA_REGION_HOST says
+        regions.Start();
+        Environment.SetEnvironmentVariable("CHROMA_REGION_HOST", "127.0.0.44");
+        try
+        {
+            var r = J(await RegionPing.RunAsync());
+            Assert.All(r.GetProperty("results").EnumerateArray(), x => Assert.True(D(x, "ms") >= 0));
+            Assert.NotNull(S(r, "best"));
+            regions.Stop();
+            var none = J(await RegionPing.RunAsync());
+            Assert.All(none.GetProperty("results").EnumerateArray(), x => Assert.Equal(JsonValueKind.Null, x.GetProperty("ms").ValueKind));
+            Assert.Null(S(none, "best"));
+        }
+        finally { regions.Stop(); Environment.SetEnvironmentVariable("CHROMA_REGION_HOST", null); }
+    }
+
+    [Fact]
     public async Task RouteTraceReachesLoopbackInOneHealthyHopAndAsksForATarget()
     {
         var r = J(await RouteTrace.RunAsync(" 127.0.0.1 "));
