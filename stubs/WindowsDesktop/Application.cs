@@ -1,6 +1,7 @@
 // Stand-in for System.Windows.Forms' Application, ApplicationContext and message loop (Windows Forms
 // does not run on Linux; see README-desktop). A loop is a queue of posted calls run on its own thread.
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 
 namespace System.Windows.Forms;
 
@@ -55,6 +56,8 @@ public static class Application
             form.Closed += context.ExitThread;
             form.Show();
         }
+        // The desktop session ending closes a Windows app's loops; on Linux that's SIGTERM.
+        using var sessionEnd = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; Exit(); });
         try { loop.Run(); }
         finally { context.Loop = null; }
     }
