@@ -10,9 +10,11 @@ public static class AppBlocker
 
     public sealed record Blocked(string Name, string Path);
 
-    public static List<Blocked> List()
+    public static List<Blocked> List() => ListAsync().GetAwaiter().GetResult();
+
+    private static async Task<List<Blocked>> ListAsync()
     {
-        var (_, output) = Cmd.RunAsync("netsh.exe", "advfirewall firewall show rule name=all dir=out").GetAwaiter().GetResult();
+        var (_, output) = await Cmd.RunAsync("netsh.exe", "advfirewall firewall show rule name=all dir=out");
         return output.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("Rule Name:"))
             .Select(l => l["Rule Name:".Length..].Trim()).Where(n => n.StartsWith(Prefix)).Select(n => n[Prefix.Length..])
             .Distinct(StringComparer.OrdinalIgnoreCase).Select(p => new Blocked(System.IO.Path.GetFileName(p), p)).ToList();
@@ -24,7 +26,7 @@ public static class AppBlocker
         path = path.Trim().Trim('"');
         if (path.Length == 0) return "Choose a program first.";
         if (block && !File.Exists(path)) return "That program wasn't found.";
-        if (block && List().Any(b => b.Path.Equals(path, StringComparison.OrdinalIgnoreCase))) return null;
+        if (block && (await ListAsync()).Any(b => b.Path.Equals(path, StringComparison.OrdinalIgnoreCase))) return null;
         var (code, output) = await Cmd.RunAsync("netsh.exe", block
             ? $"advfirewall firewall add rule name=\"{Prefix}{path}\" dir=out program=\"{path}\" action=block"
             : $"advfirewall firewall delete rule name=\"{Prefix}{path}\"");

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.NetworkInformation;
 
 namespace WeldaDor.Monitoring;
 
@@ -20,7 +19,7 @@ public static class SpeedTest
     {
         var site = Environment.GetEnvironmentVariable("CHROMA_SPEED_URL") ?? "https://speed.cloudflare.com";
         onStage();
-        var ping = await PingAsync();
+        var ping = await Bufferbloat.PingFor(TimeSpan.FromSeconds(2));   // median, about ten pings
         onStage();
         using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         var download = await MeasureAsync(async (count, token) =>
@@ -61,25 +60,6 @@ public static class SpeedTest
             catch (Exception e) when (e is HttpRequestException or OperationCanceledException or IOException) { }
         }));
         return bytes > 0 ? Math.Round(bytes * 8 / sw.Elapsed.TotalSeconds / 1e6, 1) : null;
-    }
-
-    // Median of ten pings to the internet probe's target; null when none answered.
-    private static async Task<double?> PingAsync()
-    {
-        using var ping = new Ping();
-        var times = new List<double>();
-        for (int i = 0; i < 10; i++)
-        {
-            try
-            {
-                var reply = await ping.SendPingAsync(Environment.GetEnvironmentVariable("CHROMA_PING_TARGET") ?? "1.1.1.1", 1000);
-                if (reply.Status == IPStatus.Success) times.Add(reply.RoundtripTime);
-            }
-            catch (PingException) { }
-            await Task.Delay(100);
-        }
-        times.Sort();
-        return times.Count > 0 ? times[times.Count / 2] : null;
     }
 
     // Zeros written as fast as the connection takes them, each chunk counted as it goes.

@@ -45,7 +45,7 @@ public static class Bufferbloat
     }
 
     /// <summary>Median ping to 1.1.1.1 over the given time; null when nothing answered.</summary>
-    private static async Task<double?> PingFor(TimeSpan time)
+    internal static async Task<double?> PingFor(TimeSpan time)
     {
         using var ping = new Ping();
         var list = new List<double>();
