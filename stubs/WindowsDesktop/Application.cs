@@ -1,11 +1,11 @@
 // Stand-in for System.Windows.Forms' Application, ApplicationContext and message loop (Windows Forms
-// does not run on Linux; see README-desktop). A loop is a queue of posted calls run on its own thread.
+// does not run on Linux; see README). A loop is a queue of posted calls run on its own thread.
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 
 namespace System.Windows.Forms;
 
-public enum HighDpiMode { DpiUnaware = 0, SystemAware = 1, PerMonitor = 2, PerMonitorV2 = 3, DpiUnawareGdiScaled = 4 }
+public enum HighDpiMode { PerMonitorV2 = 3 }
 
 /// <summary>One thread's message queue: BeginInvoke and timers post to it, Application.Run pumps it.</summary>
 internal sealed class MessageLoop
@@ -19,7 +19,6 @@ internal sealed class MessageLoop
     internal readonly List<Form> Forms = new();
 
     internal static MessageLoop ForCurrentThread() => _current ??= new MessageLoop();
-    internal static MessageLoop? Current => _current;
 
     internal void Post(Action action) => _posted.Add(action);
 
@@ -75,11 +74,9 @@ public static class Application
             });
     }
 
-    /// <summary>Ends the message loop on this thread.</summary>
-    public static void ExitThread() => MessageLoop.Current?.Quit();
 }
 
-public class ApplicationContext : IDisposable
+public class ApplicationContext
 {
     internal MessageLoop? Loop;
 
@@ -89,20 +86,7 @@ public class ApplicationContext : IDisposable
     public Form? MainForm { get; set; }
 
     /// <summary>Ends the message loop Application.Run runs for this context.</summary>
-    public void ExitThread() => ExitThreadCore();
-
-    protected virtual void ExitThreadCore() => Loop?.Quit();
-
-    public void Dispose()
-    {
-        Dispose(true);
-        GC.SuppressFinalize(this);
-    }
-
-    protected virtual void Dispose(bool disposing)
-    {
-        if (disposing) MainForm?.Dispose();
-    }
+    public void ExitThread() => Loop?.Quit();
 }
 
 public enum MessageBoxButtons { OK = 0 }

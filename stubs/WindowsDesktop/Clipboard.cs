@@ -1,5 +1,5 @@
 // Stand-in for System.Windows.Forms.Clipboard (Windows Forms does not run on Linux; see
-// README-desktop): reads and writes the X clipboard through xclip (Debian package) when DISPLAY is set.
+// README): reads and writes the X clipboard through xclip (Debian package) when DISPLAY is set.
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;

@@ -1,12 +1,12 @@
 // Stand-in for the System.Windows.Forms controls Chroma Guard uses (Windows Forms does not run on
-// Linux; see README-desktop). Nothing is drawn: controls keep their state and run on a MessageLoop.
+// Linux; see README). Nothing is drawn: controls keep their state and run on a MessageLoop.
 using System.Collections;
 using System.ComponentModel;
 using System.Drawing;
 
 namespace System.Windows.Forms;
 
-public enum DockStyle { None = 0, Top = 1, Bottom = 2, Left = 3, Right = 4, Fill = 5 }
+public enum DockStyle { None = 0, Top = 1, Fill = 5 }
 
 public class Control : Component
 {

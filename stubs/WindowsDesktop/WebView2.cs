@@ -1,4 +1,4 @@
-// Stand-in for the Microsoft.Web.WebView2 types Chroma Guard uses (see README-desktop). No WebView2
+// Stand-in for the Microsoft.Web.WebView2 types Chroma Guard uses (see README). No WebView2
 // runtime exists here, so the availability check fails the way the real one does on a PC without it.
 using System.Runtime.InteropServices;
 using System.Windows.Forms;

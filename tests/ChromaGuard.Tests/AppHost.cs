@@ -86,6 +86,13 @@ public sealed class AppHost : IAsyncDisposable
     public async Task<JsonElement> JsonAsync(string path) =>
         JsonDocument.Parse(await Http.GetStringAsync(path)).RootElement;
 
+    // Reading answers, shared by the test files (`using static ChromaGuard.Tests.AppHost;`).
+    public static JsonElement Json(object? o) => JsonSerializer.SerializeToElement(o);
+    public static string? Text(JsonElement e, string name) => e.GetProperty(name).GetString();
+    public static JsonElement[] Items(JsonElement e, string name) => e.GetProperty(name).EnumerateArray().ToArray();
+    /// <summary>A stream message is a snapshot when it has a `time`.</summary>
+    public static bool Snapshot(JsonElement m) => m.TryGetProperty("time", out _);
+
     /// <summary>Reads the live stream until a message matches (snapshots have a `time`, the others a `type`).</summary>
     public async Task<JsonElement> StreamUntilAsync(Func<JsonElement, bool> match, int seconds = 30)
     {

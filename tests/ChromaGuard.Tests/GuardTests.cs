@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Windows.Forms;
 using WeldaDor.Licensing;
 using WeldaDor.Monitoring;
+using static ChromaGuard.Tests.AppHost;
 
 namespace ChromaGuard.Tests;
 
@@ -25,8 +26,6 @@ public class GuardTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("cg-guard").FullName;
     public void Dispose() => Directory.Delete(_dir, true);
 
-    static JsonElement Json(object? o) => JsonSerializer.SerializeToElement(o);
-    static string? Str(JsonElement e, string name) => e.GetProperty(name).GetString();
     string Plant(string name, string text) { var p = Path.Combine(_dir, name); File.WriteAllText(p, text + "\n" + new string('#', 64)); return p; }
 
     [Fact]
@@ -36,10 +35,10 @@ public class GuardTests : IDisposable
         await using var app = await AppHost.StartFreeAsync();
         var hit = await app.PostJsonAsync("api/breach/email", new { value = "alex@example.com" });
         Assert.True(hit.GetProperty("found").GetBoolean());
-        Assert.Equal(["LootShop", "PixelForum"], hit.GetProperty("breaches").EnumerateArray().Select(b => Str(b, "name")));
+        Assert.Equal(["LootShop", "PixelForum"], hit.GetProperty("breaches").EnumerateArray().Select(b => Text(b, "name")));
 
         var update = await app.PostJsonAsync("api/update/check");
-        Assert.Equal(("1.0.1", "available"), (Str(update, "latest"), Str(update, "state")));
+        Assert.Equal(("1.0.1", "available"), (Text(update, "latest"), Text(update, "state")));
         Assert.Equal(File.ReadAllText(Path.Combine(StubServices.Data, "update", "patch-notes.md")), await app.Http.GetStringAsync("api/update/notes"));
     }
 
@@ -49,8 +48,8 @@ public class GuardTests : IDisposable
         var link = StubServices.Url.Replace("127.0.0.1", "localhost") + "/r?to=https://steamcomunity.com/gift";
         await using var app = await AppHost.StartFreeAsync();
         var r = await app.PostJsonAsync("api/links/check", new { value = link });
-        Assert.Equal(("bad", 1, "steamcomunity.com"), (Str(r, "verdict"), r.GetProperty("redirects").GetInt32(), Str(r, "finalHost")));
-        Assert.Contains(r.GetProperty("findings").EnumerateArray(), f => Str(f, "text")!.StartsWith("steamcomunity.com is a misspelling of Steamcommunity"));
+        Assert.Equal(("bad", 1, "steamcomunity.com"), (Text(r, "verdict"), r.GetProperty("redirects").GetInt32(), Text(r, "finalHost")));
+        Assert.Contains(r.GetProperty("findings").EnumerateArray(), f => Text(f, "text")!.StartsWith("steamcomunity.com is a misspelling of Steamcommunity"));
     }
 
     [Fact]
@@ -67,9 +66,9 @@ public class GuardTests : IDisposable
         })
         {
             var r = Json(await ScamLinks.CheckAsync(link));
-            Assert.True(verdict == Str(r, "verdict") && r.GetProperty("findings").EnumerateArray().Any(f => Str(f, "Text")!.Contains(says)), link);
+            Assert.True(verdict == Text(r, "verdict") && r.GetProperty("findings").EnumerateArray().Any(f => Text(f, "Text")!.Contains(says)), link);
         }
-        Assert.Equal("That doesn't look like a web link.", Str(Json(await ScamLinks.CheckAsync("ftp://files.example/x")), "error"));
+        Assert.Equal("That doesn't look like a web link.", Text(Json(await ScamLinks.CheckAsync("ftp://files.example/x")), "error"));
     }
 
     [Fact]
@@ -78,7 +77,7 @@ public class GuardTests : IDisposable
         await using var app = await AppHost.StartFreeAsync();
         foreach (var (path, tier) in new[] { ("breach/password", "Plus"), ("mods/scan", "Plus"), ("guard/clipboard/false", "Plus"), ("guard/tripwire/true", "Plus"),
                      ("guard/phone/true", "Pro"), ("guard/phone/test", "Pro") })
-            Assert.Equal($"This needs Chroma Guard {tier}.", Str(await app.PostJsonAsync("api/" + path, new { value = _dir }), "error"));
+            Assert.Equal($"This needs Chroma Guard {tier}.", Text(await app.PostJsonAsync("api/" + path, new { value = _dir }), "error"));
         var live = await app.JsonAsync("api/guard/live");
         var clip = live.GetProperty("clipboard");   // still on, held off by the gate
         Assert.Equal((true, false), (clip.GetProperty("on").GetBoolean(), clip.GetProperty("active").GetBoolean()));
@@ -91,7 +90,7 @@ public class GuardTests : IDisposable
         await using var app = await AppHost.StartFreeAsync();
         Assert.True((await app.JsonAsync("api/tools/state")).GetProperty("cammic").GetProperty("on").GetBoolean());
         var exe = Path.Combine(_dir, "cam");
-        async Task<string?> Stop() => Str(await app.PostJsonAsync("api/cammic/stop", new { value = exe }), "error");
+        async Task<string?> Stop() => Text(await app.PostJsonAsync("api/cammic/stop", new { value = exe }), "error");
         File.Copy("/bin/sleep", exe);
         Assert.Equal("It isn't running any more.", await Stop());
         using var other = Process.Start("/bin/sleep", "30");
@@ -117,7 +116,7 @@ public class GuardTests : IDisposable
         Assert.Equal(new Dictionary<string, string>
         {
             ["stealer.jar"] = "bad Stealer", ["loader.zip"] = "warn Loader", ["natives.jar"] = "warn Loader", ["hook.py"] = "warn Token stealer",
-        }, scan.GetProperty("hits").EnumerateArray().ToDictionary(h => Path.GetFileName(Str(h, "Path"))!, h => Str(h, "Severity") + " " + Str(h, "Category")));
+        }, scan.GetProperty("hits").EnumerateArray().ToDictionary(h => Path.GetFileName(Text(h, "Path"))!, h => Text(h, "Severity") + " " + Text(h, "Category")));
     }
 
     [Fact]
@@ -153,7 +152,7 @@ public class GuardTests : IDisposable
         Clipboard.SetText(theirs);   // a clipper's swap
         for (var i = 0; i < 50 && !(guard.Caught.Count > 0 && Clipboard.GetText() == mine); i++) await Task.Delay(100);
         var caught = Json(Assert.Single(guard.Caught));
-        Assert.Equal(("Bitcoin", mine, theirs, mine), (Str(caught, "kind"), Str(caught, "from"), Str(caught, "to"), Clipboard.GetText()));
+        Assert.Equal(("Bitcoin", mine, theirs, mine), (Text(caught, "kind"), Text(caught, "from"), Text(caught, "to"), Clipboard.GetText()));
         var alert = Assert.Single(alerts.Recent(10));
         Assert.True(alert.Severity == "bad" && alert.Message.StartsWith("Clipboard hijack: the Bitcoin address you copied was swapped"));
     }
@@ -180,12 +179,12 @@ public class GuardTests : IDisposable
         _ = Task.Run(async () => { while (await site.GetContextAsync() is { } c)
             c.Response.Close(c.Request.Url!.AbsolutePath == "/version.json" ? System.Text.Encoding.UTF8.GetBytes(release) : [1, 2], false); });
         await using var app = await AppHost.StartFreeAsync(host: new AppHost { Exe = exe, Env = { ["CHROMA_UPDATE_URL"] = site.Prefixes.First().TrimEnd('/') } });
-        var current = Str((await app.JsonAsync("api/update")).GetProperty("info"), "current");
+        var current = Text((await app.JsonAsync("api/update")).GetProperty("info"), "current");
         async Task<string?> Check(string? version, string sha, string field = "tampered")
         {
             release = JsonSerializer.Serialize(new { version, sha256 = sha });
             var view = await app.PostJsonAsync("api/update/check");
-            return Str(field == "tampered" ? await app.JsonAsync("api/license") : view, field);
+            return Text(field == "tampered" ? await app.JsonAsync("api/license") : view, field);
         }
         var zeros = new string('0', 64);
         Assert.Equal("This copy of Chroma Guard has been modified", await Check(current, zeros));
@@ -195,7 +194,7 @@ public class GuardTests : IDisposable
         Assert.Equal(refused, await Check("9.9.9", zeros, "error"));   // kept up to date by default: installed at once
         await app.PostAsync("api/guard/autoupdate/false");
         Assert.False((await app.JsonAsync("api/update")).GetProperty("auto").GetBoolean());
-        Assert.Equal(refused, Str(await app.PostJsonAsync("api/update/install"), "error"));
+        Assert.Equal(refused, Text(await app.PostJsonAsync("api/update/install"), "error"));
     }
 }
 

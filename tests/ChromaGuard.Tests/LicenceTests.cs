@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
@@ -10,10 +9,7 @@ public class LicenceTests
     /// <summary>A licence server on loopback that says "ok, Pro" without the signature the app's key needs.</summary>
     static (HttpListener Server, string Url) ForgingServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
+        var url = $"http://127.0.0.1:{AppHost.FreePort()}/";
         var server = new HttpListener();
         server.Prefixes.Add(url);
         server.Start();

@@ -1,17 +1,13 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using static ChromaGuard.Tests.AppHost;
 
 namespace ChromaGuard.Tests;
 
 /// <summary>The live monitor's jobs through the program as its users start it: headless, in Free mode.</summary>
 public class MonitorTests
 {
-    internal static bool Snapshot(JsonElement m) => m.TryGetProperty("time", out _);
-    internal static JsonElement[] Items(JsonElement e, string name) => e.GetProperty(name).EnumerateArray().ToArray();
-    internal static string? Text(JsonElement e, string name) => e.GetProperty(name).GetString();
-
-
     [Fact]
     public async Task LimitedModeStreamsUdpOpenOnEveryInterfaceItsNotesAndHistory()
     {
@@ -114,10 +110,10 @@ public class SessionLifetimeTests
         await using var app = await AppHost.StartFreeAsync();
         Assert.Equal(HttpStatusCode.NoContent, (await app.PostAsync("api/logs/keep/true")).StatusCode);
         var logs = await app.JsonAsync("api/logs");
-        var kept = MonitorTests.Text(logs, "folder")!;
+        var kept = Text(logs, "folder")!;
         Assert.Equal(app.Logs, Path.GetDirectoryName(kept));
         Assert.True(logs.GetProperty("keep").GetBoolean());
-        var names = MonitorTests.Items(logs, "files").Select(f => MonitorTests.Text(f, "name")).ToList();
+        var names = Items(logs, "files").Select(f => Text(f, "name")).ToList();
         Assert.Subset(names.ToHashSet(), new HashSet<string?> { "connections.csv", "events.csv", "flows.csv", "timeline.csv", "traffic.csv" });
         Assert.DoesNotContain(".keep", names);
         Assert.Equal(HttpStatusCode.NoContent, (await app.PostAsync("api/open-logs")).StatusCode);   // stubs/bin/explorer.exe
@@ -125,15 +121,15 @@ public class SessionLifetimeTests
         Task<HttpResponseMessage>? posted = null;   // marked once the stream is subscribed
         var mark = await app.StreamUntilAsync(m =>
         {
-            if (posted is null && MonitorTests.Snapshot(m)) posted = app.PostAsync("api/mark");
+            if (posted is null && Snapshot(m)) posted = app.PostAsync("api/mark");
             return m.TryGetProperty("mark", out _);
         });
         Assert.Equal(HttpStatusCode.NoContent, (await posted!).StatusCode);
-        Assert.Equal("dashboard", MonitorTests.Text(mark.GetProperty("mark"), "source"));
-        var snap = await app.StreamUntilAsync(m => MonitorTests.Snapshot(m) && m.GetProperty("markers").GetArrayLength() == 1
+        Assert.Equal("dashboard", Text(mark.GetProperty("mark"), "source"));
+        var snap = await app.StreamUntilAsync(m => Snapshot(m) && m.GetProperty("markers").GetArrayLength() == 1
             && m.GetProperty("uptime").GetInt64() >= 20, 45);
-        Assert.Contains(MonitorTests.Items(snap, "alerts"), a => MonitorTests.Text(a, "category") == "marker"
-            && MonitorTests.Text(a, "message")!.StartsWith("Lag marked (dashboard): "));
+        Assert.Contains(Items(snap, "alerts"), a => Text(a, "category") == "marker"
+            && Text(a, "message")!.StartsWith("Lag marked (dashboard): "));
         Assert.Equal(0, await app.QuitAsync());
         var summary = File.ReadAllText(Path.Combine(kept, "summary.txt"));
         Assert.StartsWith("Chroma Guard session summary", summary);
@@ -146,11 +142,11 @@ public class SessionLifetimeTests
         Assert.False(Directory.Exists(stale));
         Assert.True(Directory.Exists(kept));
         var record = Assert.Single((await app.JsonAsync("api/game-history")).EnumerateArray());
-        Assert.Equal("No game detected", MonitorTests.Text(record, "game"));
+        Assert.Equal("No game detected", Text(record, "game"));
         Assert.True(record.GetProperty("durationSec").GetInt64() >= 20);
         Assert.Equal(1, record.GetProperty("lagMarks").GetInt32());
 
-        var second = MonitorTests.Text(await app.JsonAsync("api/logs"), "folder")!;
+        var second = Text(await app.JsonAsync("api/logs"), "folder")!;
         Assert.Equal(0, await app.QuitAsync());
         Assert.False(Directory.Exists(second));   // not kept: deleted on exit
         var history = Directory.GetFiles(app.Home, "game-history.json", SearchOption.AllDirectories).Single();

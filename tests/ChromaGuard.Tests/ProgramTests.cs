@@ -1,13 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using static ChromaGuard.Tests.AppHost;
 
 namespace ChromaGuard.Tests;
 
 public class ProgramTests
 {
-    static bool Snapshot(JsonElement m) => m.TryGetProperty("time", out _);
-
     [Fact]
     public async Task StartsUnlicensedThenFreeModeStreamsThisMachinesListeners()
     {

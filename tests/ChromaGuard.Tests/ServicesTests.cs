@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using WeldaDor.Licensing;
 using WeldaDor.Monitoring;
+using static ChromaGuard.Tests.AppHost;
 
 namespace ChromaGuard.Tests;
 
@@ -38,7 +39,6 @@ public static class StubServices
 
 public class ServicesTests
 {
-    static JsonElement Json(object o) => JsonSerializer.SerializeToElement(o);
     static string[] Strings(JsonElement e, string name) => e.GetProperty(name).EnumerateArray().Select(x => x.GetString()!).ToArray();
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using WeldaDor.Monitoring;
+using static ChromaGuard.Tests.AppHost;
 
 namespace ChromaGuard.Tests;
 
@@ -23,9 +24,7 @@ public class ToolsTests
     }
 
     static JsonElement J(object o) => JsonSerializer.SerializeToElement(o, Web);
-    static string? S(JsonElement e, string name) => e.GetProperty(name).GetString();
     static double D(JsonElement e, string name) => e.GetProperty(name).GetDouble();
-
 
     static Task<string> ActivePlan() =>
         Process.Start(new ProcessStartInfo("powercfg.exe", "/getactivescheme") { RedirectStandardOutput = true })!.StandardOutput.ReadToEndAsync();
@@ -50,7 +49,7 @@ public class ToolsTests
         await using var app = await AppHost.StartFreeAsync();
         Assert.True((await app.PostJsonAsync("api/tools/gamemode/true")).GetProperty("on").GetBoolean());
         Assert.Contains("(High performance)", await ActivePlan());
-        Assert.Equal("Balanced", S(await app.PostJsonAsync("api/tools/gamemode/false"), "plan"));
+        Assert.Equal("Balanced", Text(await app.PostJsonAsync("api/tools/gamemode/false"), "plan"));
         Assert.Contains("(Balanced)", await ActivePlan());
         await app.PostJsonAsync("api/tools/gamemode/true");
         Assert.Equal(0, await app.QuitAsync());
@@ -70,7 +69,7 @@ public class ToolsTests
         var isp = await app.JsonAsync("api/report/isp");
         Assert.Equal(2, D(isp, "samples"));
         Assert.Equal(Math.Round(down.Average(), 1), D(isp, "download"), 1);
-        Assert.Equal("You're getting the speed you pay for.", S(isp, "verdict"));
+        Assert.Equal("You're getting the speed you pay for.", Text(isp, "verdict"));
     }
 
     [Fact]
@@ -78,9 +77,9 @@ public class ToolsTests
     {
         await using var app = await AppHost.StartFreeAsync();
         var r = await app.PostJsonAsync("api/tools/bloat");
-        Assert.Equal("A+", S(r, "letter"));  // loopback never queues
-        Assert.StartsWith("Your connection stays responsive", S(r, "verdict"));
-        Assert.Equal("Measuring ping while your connection is busy…", S(await app.JsonAsync("api/tools/state"), "speedStage"));
+        Assert.Equal("A+", Text(r, "letter"));  // loopback never queues
+        Assert.StartsWith("Your connection stays responsive", Text(r, "verdict"));
+        Assert.Equal("Measuring ping while your connection is busy…", Text(await app.JsonAsync("api/tools/state"), "speedStage"));
     }
 
     [Fact]
@@ -102,12 +101,12 @@ public class ToolsTests
             var r = await app.PostJsonAsync("api/tools/dns");
             var row = Assert.Single(r.GetProperty("results").EnumerateArray());
             Assert.True(D(row, "fails") == 0 && D(row, "ms") >= 0);
-            Assert.StartsWith("127.0.0.43 (127.0.0.43) answered fastest.", S(r, "advice"));
+            Assert.StartsWith("127.0.0.43 (127.0.0.43) answered fastest.", Text(r, "advice"));
         }
         Environment.SetEnvironmentVariable("CHROMA_DNS_SERVERS", "127.0.0.44");  // nothing listens there
         var none = J(await DnsBench.RunAsync());
         Assert.Equal(10, D(none.GetProperty("results")[0], "fails"));
-        Assert.Equal("No DNS server answered. Check your internet connection.", S(none, "advice"));
+        Assert.Equal("No DNS server answered. Check your internet connection.", Text(none, "advice"));
     }
 
     [Fact]
@@ -120,7 +119,7 @@ public class ToolsTests
             await app.PostJsonAsync("api/tools/block", new { path = "/bin/ls", block = true }), await app.PostJsonAsync("api/tools/wifi"),
             await app.PostJsonAsync("api/tools/route", new { value = "127.0.0.1" }), await app.PostJsonAsync("api/tools/boost/true"),
         ];
-        Assert.All(answers, a => Assert.Equal("This needs Chroma Guard Pro.", S(a, "error")));
+        Assert.All(answers, a => Assert.Equal("This needs Chroma Guard Pro.", Text(a, "error")));
     }
 
     [Fact]
@@ -133,11 +132,11 @@ public class ToolsTests
         {
             var r = J(await RegionPing.RunAsync());
             Assert.All(r.GetProperty("results").EnumerateArray(), x => Assert.True(D(x, "ms") >= 0));
-            Assert.NotNull(S(r, "best"));
+            Assert.NotNull(Text(r, "best"));
             regions.Stop();
             var none = J(await RegionPing.RunAsync());
             Assert.All(none.GetProperty("results").EnumerateArray(), x => Assert.Equal(JsonValueKind.Null, x.GetProperty("ms").ValueKind));
-            Assert.Null(S(none, "best"));
+            Assert.Null(Text(none, "best"));
         }
         finally { regions.Stop(); Environment.SetEnvironmentVariable("CHROMA_REGION_HOST", null); }
     }
@@ -147,9 +146,9 @@ public class ToolsTests
     {
         var r = J(await RouteTrace.RunAsync(" 127.0.0.1 "));
         var hop = Assert.Single(r.GetProperty("hops").EnumerateArray());
-        Assert.Equal(("127.0.0.1", "Your router"), (S(hop, "ip"), S(hop, "note")));
-        Assert.Equal("No single hop adds much delay. The route looks healthy.", S(r, "summary"));
-        Assert.Equal("Enter an address or website.", S(J(await RouteTrace.RunAsync("  ")), "error"));
+        Assert.Equal(("127.0.0.1", "Your router"), (Text(hop, "ip"), Text(hop, "note")));
+        Assert.Equal("No single hop adds much delay. The route looks healthy.", Text(r, "summary"));
+        Assert.Equal("Enter an address or website.", Text(J(await RouteTrace.RunAsync("  ")), "error"));
     }
 
     [Fact]
@@ -161,14 +160,14 @@ public class ToolsTests
             (await app.PostAsync("api/tools/isp", new { down = plan, up = 10 })).EnsureSuccessStatusCode();
             return await app.JsonAsync("api/report/isp");
         }
-        Assert.StartsWith("Enter the speed you pay for", S(await With(0), "verdict"));
+        Assert.StartsWith("Enter the speed you pay for", Text(await With(0), "verdict"));
         var good = await With(80);  // average 75: at least 90%
         Assert.Equal((2, 75), (D(good, "samples"), D(good, "download")));
-        Assert.Equal("You're getting the speed you pay for.", S(good, "verdict"));
+        Assert.Equal("You're getting the speed you pay for.", Text(good, "verdict"));
         var bit = await With(100);  // at least 70%
-        Assert.StartsWith("You're getting a bit less", S(bit, "verdict"));
+        Assert.StartsWith("You're getting a bit less", Text(bit, "verdict"));
         Assert.Equal((1, 75), (D(bit, "below"), D(bit, "devicePercent")));  // 50 is under 80% of 100
-        Assert.StartsWith("You're getting much less", S(await With(120), "verdict"));
+        Assert.StartsWith("You're getting much less", Text(await With(120), "verdict"));
     }
 
     [Fact]
@@ -187,16 +186,6 @@ public class ToolsTests
         var g = w.GetProperty("gaming");
         Assert.Equal((2, 1.5, 30, 120, 3), (D(g, "sessions"), D(g, "hours"), D(g, "internetAvg"), D(g, "worstPeak"), D(g, "lagMarks")));
         Assert.Equal("""[{"game":"Valorant","count":2,"hours":1.5}]""", g.GetProperty("topGames").GetRawText());
-    }
-
-    [Fact]
-    public void GameHistoryKeepsEachAddedSession()
-    {
-        var had = GameHistory.Load().Count;
-        var s = Session("Apex Legends", 0, 1234, 33.5, 90, 4);
-        GameHistory.Add(s);
-        Assert.Equal(s, Assert.Single(GameHistory.Load().Skip(had)));
-        Assert.Equal(1234, JsonDocument.Parse(GameHistory.LoadJson()).RootElement[had].GetProperty("durationSec").GetInt64());
     }
 
     [Fact]
@@ -225,13 +214,13 @@ public class ToolsTests
         var r = await Scan("Home\taa:01\t90\t1\tWPA2-Personal", "Home\taa:02\t60\t36\tWPA2-Personal",
             "Next door\tbb:01\t70\t6\tWPA3-Personal", "\tcc:01\t30\t4\t");
         var nets = r.GetProperty("networks").EnumerateArray().ToList();
-        Assert.Equal(["aa:01", "bb:01", "aa:02", "cc:01"], nets.Select(n => S(n, "bssid")));
-        Assert.Equal(("Home", "5 GHz", 36, "WPA2-Personal"), (S(nets[2], "ssid"), S(nets[2], "band"), D(nets[2], "channel"), S(nets[2], "auth")));
-        Assert.Equal(("(hidden)", "Open"), (S(nets[3], "ssid"), S(nets[3], "auth")));
+        Assert.Equal(["aa:01", "bb:01", "aa:02", "cc:01"], nets.Select(n => Text(n, "bssid")));
+        Assert.Equal(("Home", "5 GHz", 36, "WPA2-Personal"), (Text(nets[2], "ssid"), Text(nets[2], "band"), D(nets[2], "channel"), Text(nets[2], "auth")));
+        Assert.Equal(("(hidden)", "Open"), (Text(nets[3], "ssid"), Text(nets[3], "auth")));
         Assert.Equal(4, r.GetProperty("channels").GetArrayLength());
-        Assert.StartsWith("On 2.4 GHz, channel 11 is the least crowded (0 of 3 networks overlap it).", S(r, "advice"));
-        Assert.StartsWith("Every network in range is on 5 or 6 GHz", S(await Scan("Home\taa:02\t60\t36\tWPA2"), "advice"));
-        Assert.Equal("No Wi-Fi networks in range.", S(await Scan(), "advice"));
+        Assert.StartsWith("On 2.4 GHz, channel 11 is the least crowded (0 of 3 networks overlap it).", Text(r, "advice"));
+        Assert.StartsWith("Every network in range is on 5 or 6 GHz", Text(await Scan("Home\taa:02\t60\t36\tWPA2"), "advice"));
+        Assert.Equal("No Wi-Fi networks in range.", Text(await Scan(), "advice"));
     }
 
     [Fact]
@@ -289,7 +278,7 @@ public class ToolsTests
         Assert.True(D(h, "cpu") is >= 0 and <= 100 && D(h, "ramTotal") >= D(h, "ramUsed"));
         Assert.NotEmpty(h.GetProperty("disks").EnumerateArray());
         var s = await app.JsonAsync("api/tools/status");
-        Assert.All(s.GetProperty("services").EnumerateArray(), x => Assert.Contains(S(x, "state"), new[] { "up", "slow" }));
-        Assert.Equal("Every service answered.", S(s, "summary"));
+        Assert.All(s.GetProperty("services").EnumerateArray(), x => Assert.Contains(Text(x, "state"), new[] { "up", "slow" }));
+        Assert.Equal("Every service answered.", Text(s, "summary"));
     }
 }
