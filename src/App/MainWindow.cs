@@ -15,6 +15,7 @@ public sealed class MainWindow : Form
 {
     private readonly TrafficMonitor _monitor;
     private readonly System.Windows.Forms.Timer _title = new() { Interval = 1000 };
+    private readonly NotifyIcon _toasts = new() { Icon = SystemIcons.Application, Text = "Chroma Guard", Visible = true };
     /// <summary>A lag mark shows in the title until then (Environment.TickCount64).</summary>
     private long _markShownUntil;
 
@@ -35,6 +36,7 @@ public sealed class MainWindow : Form
         _title.Tick += (_, _) => ShowState();
         _title.Start();
         _monitor.Marked += OnMarked;
+        Scanner.Toast += OnToast;
     }
 
     /// <summary>False when no WebView2 runtime is installed: the program then runs in the tray and uses the browser.</summary>
@@ -64,11 +66,19 @@ public sealed class MainWindow : Form
         });
     }
 
+    // Raised on the scanner's, watchers' and updater's threads.
+    private void OnToast(string title, string text)
+    {
+        if (IsHandleCreated) BeginInvoke(() => _toasts.ShowBalloonTip(5000, title, text, ToolTipIcon.Info));
+    }
+
     protected override void Dispose(bool disposing)
     {
         if (disposing)
         {
             _monitor.Marked -= OnMarked;
+            Scanner.Toast -= OnToast;
+            _toasts.Dispose();
             _title.Dispose();
         }
         base.Dispose(disposing);

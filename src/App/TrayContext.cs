@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
+using WeldaDor.Monitoring;
 
 namespace WeldaDor.App;
 
@@ -13,6 +14,7 @@ public sealed class TrayContext : ApplicationContext
     private readonly string _url;
     private readonly string _logFolder;
     private readonly NotifyIcon _icon;
+    private readonly Control _ui = new();   // toasts are shown from the tray's thread
 
     public TrayContext(string url, string logFolder)
     {
@@ -24,6 +26,8 @@ public sealed class TrayContext : ApplicationContext
         menu.Items.Add(Item("Exit", Exit));
         _icon = new NotifyIcon { Icon = SystemIcons.Application, Text = "Chroma Guard", ContextMenuStrip = menu, Visible = true };
         _icon.DoubleClick += (_, _) => OpenDashboard();
+        _ui.CreateControl();
+        Scanner.Toast += OnToast;
         OpenDashboard();
     }
 
@@ -34,6 +38,10 @@ public sealed class TrayContext : ApplicationContext
         return item;
     }
 
+    // Raised on the scanner's, watchers' and updater's threads.
+    private void OnToast(string title, string text) =>
+        _ui.BeginInvoke(() => _icon.ShowBalloonTip(5000, title, text, ToolTipIcon.Info));
+
     private void OpenDashboard() => Process.Start(new ProcessStartInfo(_url) { UseShellExecute = true });
 
     private void OpenLogs() => Process.Start(new ProcessStartInfo("explorer.exe") { ArgumentList = { _logFolder } });
@@ -43,5 +51,12 @@ public sealed class TrayContext : ApplicationContext
         _icon.Visible = false;   // or it lingers in the tray until the mouse passes over it
         _icon.Dispose();
         ExitThread();
+    }
+
+    /// <summary>Ends the tray, from its menu or from Application.Exit.</summary>
+    protected override void ExitThreadCore()
+    {
+        Scanner.Toast -= OnToast;
+        base.ExitThreadCore();
     }
 }

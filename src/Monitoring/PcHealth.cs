@@ -11,7 +11,7 @@ public sealed class PcHealth : IDisposable
     /// <summary>The app's one sampler.</summary>
     public static PcHealth? Shared { get; set; }
 
-    private sealed record Sample(double? Cpu, long Ram, Dictionary<int, (string Name, double Cpu, long Ram)> Procs);
+    private sealed record Sample(double? Cpu, Dictionary<int, (string Name, double Cpu, long Ram)> Procs);
 
     private readonly System.Threading.Timer _timer;
     private readonly object _lock = new();
@@ -26,8 +26,8 @@ public sealed class PcHealth : IDisposable
     {
         Sample? s;
         lock (_lock) s = _last;
-        long total = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
-        long ram = Math.Min(s?.Ram ?? 0, total);
+        var memory = GC.GetGCMemoryInfo();          // the machine's memory, as of the last collection
+        long total = memory.TotalAvailableMemoryBytes, ram = memory.MemoryLoadBytes;
         var disks = new List<object>();
         foreach (var d in DriveInfo.GetDrives())
         {
@@ -35,7 +35,7 @@ public sealed class PcHealth : IDisposable
             {
                 if (d.DriveType == DriveType.Fixed && d.IsReady && d.TotalSize > 0)
                     disks.Add(new { name = d.Name, free = d.AvailableFreeSpace, total = d.TotalSize,
-                        usedPercent = Math.Round(100 - d.AvailableFreeSpace * 100.0 / d.TotalSize) });
+                        usedPercent = Math.Round(100 - d.TotalFreeSpace * 100.0 / d.TotalSize) });
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
@@ -50,7 +50,7 @@ public sealed class PcHealth : IDisposable
     }
 
     // CPU is each process' processor time since the previous sample, over the time that passed
-    // on every core; memory is the working sets added up.
+    // on every core.
     private void Take()
     {
         if (Interlocked.Exchange(ref _sampling, 1) == 1) return;
@@ -61,7 +61,6 @@ public sealed class PcHealth : IDisposable
             var cpu = new Dictionary<int, TimeSpan>();
             var procs = new Dictionary<int, (string, double, long)>();
             double busy = 0;
-            long ram = 0;
             foreach (var proc in Process.GetProcesses())
             {
                 using (proc)
@@ -73,13 +72,12 @@ public sealed class PcHealth : IDisposable
                         double share = span > 0 && _cpuBefore.TryGetValue(proc.Id, out var had)
                             ? Math.Max(0, (used - had).TotalMilliseconds) / span * 100 : 0;
                         busy += share;
-                        ram += proc.WorkingSet64;
                         procs[proc.Id] = (proc.ProcessName, share, proc.WorkingSet64);
                     }
                     catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException) { }
                 }
             }
-            lock (_lock) _last = new Sample(span > 0 ? Math.Min(100, busy) : null, ram, procs);
+            lock (_lock) _last = new Sample(span > 0 ? Math.Min(100, busy) : null, procs);
             (_cpuBefore, _before) = (cpu, now);
         }
         finally { _sampling = 0; }

@@ -23,7 +23,8 @@ var asWritten = new JsonSerializerOptions(); // names exactly as the real APIs s
 IResult Reply(object body, int status = 200) => Results.Json(body, asWritten, statusCode: status);
 
 // --- licence server: no private key exists, so no answer can be signed; every key and checkout is refused.
-// A 403 is what LicenseClient takes as a refusal it can't be talked out of.
+// LicenseClient takes any answer that isn't 2xx as not reaching the server: the card shows "Couldn't reach the
+// license server (the license server answered 403). Check your internet connection and try again."
 IResult Refuse() => Reply(new { ok = false, status = "invalid", message = "This licence server stand-in refuses every key." }, 403);
 app.MapPost("/v1/check", Refuse);
 app.MapPost("/v1/activate", Refuse);

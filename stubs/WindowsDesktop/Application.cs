@@ -17,6 +17,8 @@ internal sealed class MessageLoop
 
     /// <summary>Forms shown on this loop's thread, closed by Application.Exit.</summary>
     internal readonly List<Form> Forms = new();
+    /// <summary>The context Application.Run runs this loop for.</summary>
+    internal ApplicationContext? Context;
 
     internal static MessageLoop ForCurrentThread() => _current ??= new MessageLoop();
 
@@ -50,6 +52,7 @@ public static class Application
     {
         var loop = MessageLoop.ForCurrentThread();
         context.Loop = loop;
+        loop.Context = context;
         if (context.MainForm is { } form)
         {
             form.Closed += context.ExitThread;
@@ -58,19 +61,20 @@ public static class Application
         // The desktop session ending closes a Windows app's loops; on Linux that's SIGTERM.
         using var sessionEnd = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; Exit(); });
         try { loop.Run(); }
-        finally { context.Loop = null; }
+        finally { context.Loop = null; loop.Context = null; }
     }
 
     public static void Run(Form mainForm) => Run(new ApplicationContext(mainForm));
 
-    /// <summary>Closes every open form and ends every running message loop.</summary>
+    /// <summary>Closes every open form and ends every running message loop, through its context where it has one.</summary>
     public static void Exit()
     {
         foreach (var loop in MessageLoop.All())
             loop.Post(() =>
             {
                 foreach (var form in loop.Forms.ToArray()) form.Close();
-                loop.Quit();
+                if (loop.Context is { } context) context.ExitThread();
+                else loop.Quit();
             });
     }
 
@@ -86,7 +90,8 @@ public class ApplicationContext
     public Form? MainForm { get; set; }
 
     /// <summary>Ends the message loop Application.Run runs for this context.</summary>
-    public void ExitThread() => Loop?.Quit();
+    public void ExitThread() => ExitThreadCore();
+    protected virtual void ExitThreadCore() => Loop?.Quit();
 }
 
 public enum MessageBoxButtons { OK = 0 }

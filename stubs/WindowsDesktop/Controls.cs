@@ -7,6 +7,7 @@ using System.Drawing;
 namespace System.Windows.Forms;
 
 public enum DockStyle { None = 0, Top = 1, Fill = 5 }
+public enum ToolTipIcon { Info = 1 }
 
 public class Control : Component
 {
@@ -168,6 +169,10 @@ public sealed class NotifyIcon : Component
 #pragma warning disable CS0067 // no tray here to double-click
     public event EventHandler? DoubleClick;
 #pragma warning restore CS0067
+
+    /// <summary>No notification area here: the balloon's title and text go to standard error.</summary>
+    public void ShowBalloonTip(int timeout, string tipTitle, string tipText, ToolTipIcon tipIcon) =>
+        Console.Error.WriteLine($"{tipTitle} ({tipIcon}): {tipText}");
 
     protected override void Dispose(bool disposing)
     {

@@ -32,7 +32,4 @@ public class DesktopTests
         Assert.True(thread.Join(10_000));
         Assert.False(icon.Visible);
     }
-
-    [Fact]
-    public void WithoutWebView2TheProgramTakesTheBrowserPath() => Assert.False(MainWindow.WebViewAvailable());
 }

@@ -155,6 +155,7 @@ public class GuardTests : IDisposable
         Assert.Equal(("Bitcoin", mine, theirs, mine), (Text(caught, "kind"), Text(caught, "from"), Text(caught, "to"), Clipboard.GetText()));
         var alert = Assert.Single(alerts.Recent(10));
         Assert.True(alert.Severity == "bad" && alert.Message.StartsWith("Clipboard hijack: the Bitcoin address you copied was swapped"));
+        Assert.Contains("by xclip (", alert.Message);   // the swapper's process: the clipboard's owner
     }
 
     [Fact]

@@ -34,6 +34,16 @@ public class ProgramTests
     }
 
     [Fact]
+    public async Task AnUnreadableLicenceFileOnlyAsksForTheKeyAgain()
+    {
+        await using var app = new AppHost();
+        var store = Directory.CreateDirectory(Path.Combine(app.Home, ".local", "share", "ChromaGuard")).FullName;
+        File.WriteAllBytes(Path.Combine(store, "license.dat"), [1, 2, 3]);
+        await app.LaunchAsync();
+        Assert.Equal("unlicensed", Text(await app.JsonAsync("api/license"), "state"));
+    }
+
+    [Fact]
     public async Task ControlsNeedTheDashboardHeader()
     {
         await using var app = await AppHost.StartAsync();

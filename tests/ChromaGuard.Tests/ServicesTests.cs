@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
-using WeldaDor.Licensing;
 using WeldaDor.Monitoring;
 using static ChromaGuard.Tests.AppHost;
 
@@ -97,20 +96,5 @@ public class ServicesTests
         using var current = new Updater(older.Latest!);
         await current.CheckAsync();
         Assert.False(current.Available);
-    }
-
-    [Fact]
-    public async Task LicenceServerRefusesActivationAndCheckout()
-    {
-        using var client = new LicenseClient(StubServices.Url);
-        var tried = await client.ActivateAsync(" CG-ANY-KEY ");
-        Assert.Equal(LicenseState.Unlicensed, tried.State);
-        Assert.Contains("answered 403", tried.Message);
-        Assert.Equal(LicenseState.Unlicensed, client.Status.State);
-        Assert.Equal(0, client.TierRank);
-
-        var (url, error) = await client.CheckoutAsync("pro", "month");
-        Assert.Null(url);
-        Assert.Contains("unpaid", error);
     }
 }

@@ -252,7 +252,7 @@ public sealed class LicenseClient : IDisposable
                 DataProtectionScope.CurrentUser);
             return JsonSerializer.Deserialize<Saved>(bytes, Json);
         }
-        catch (Exception e) when (e is IOException or CryptographicException or JsonException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or CryptographicException or JsonException or UnauthorizedAccessException or PlatformNotSupportedException)
         {
             return null; // unreadable: just ask for the key again
         }
@@ -267,7 +267,7 @@ public sealed class LicenseClient : IDisposable
                 StoreEntropy, DataProtectionScope.CurrentUser);
             File.WriteAllBytes(StorePath, bytes);
         }
-        catch (Exception e) when (e is IOException or CryptographicException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or CryptographicException or UnauthorizedAccessException or PlatformNotSupportedException)
         {
             // The only cost is asking for the key again next time.
         }
