@@ -66,15 +66,14 @@ public static class Application
 
     public static void Run(Form mainForm) => Run(new ApplicationContext(mainForm));
 
-    /// <summary>Closes every open form and ends every running message loop, through its context where it has one.</summary>
+    /// <summary>Closes every open form and ends every running message loop through its context.</summary>
     public static void Exit()
     {
         foreach (var loop in MessageLoop.All())
             loop.Post(() =>
             {
                 foreach (var form in loop.Forms.ToArray()) form.Close();
-                if (loop.Context is { } context) context.ExitThread();
-                else loop.Quit();
+                loop.Context?.ExitThread();
             });
     }
 
