@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using WeldaDor.Monitoring;
@@ -182,5 +184,17 @@ public class ProtectionTests : IDisposable
             Assert.Equal("warn", found.Single(f => f.Path == plain).Severity);
         }
         finally { a.Kill(); b.Kill(); a.WaitForExit(); b.WaitForExit(); }
+    }
+
+    [Fact]
+    public void OurAppTrustsNoProductFileNameThatOnlyForgesOurCompanyName()
+    {
+        var forged = Path.Combine(_dir, "AlmeTra.exe");
+        var company = new CustomAttributeBuilder(typeof(AssemblyCompanyAttribute).GetConstructor([typeof(string)])!, ["Chroma Security"]);
+        var assembly = new PersistedAssemblyBuilder(new AssemblyName("AlmeTra"), typeof(object).Assembly, [company]);
+        assembly.DefineDynamicModule("AlmeTra");
+        assembly.Save(forged);
+        Assert.Equal("Chroma Security", FileVersionInfo.GetVersionInfo(forged).CompanyName);
+        Assert.False(OurApp.Is(forged));
     }
 }

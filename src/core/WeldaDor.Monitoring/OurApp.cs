@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 
 namespace WeldaDor.Monitoring;
 
@@ -7,7 +6,7 @@ namespace WeldaDor.Monitoring;
 /// Is this one of ours?
 /// <para>
 /// The file name alone is spoofable: anyone can name a file <c>AlmeTra.exe</c>.
-/// So a known file name must also carry our company name in its version info.
+/// So is the company name in its version info: a known file name must also carry a valid signature in our name.
 /// </para>
 /// </summary>
 public static class OurApp
@@ -22,9 +21,10 @@ public static class OurApp
         if (string.Equals(path, Environment.ProcessPath, StringComparison.OrdinalIgnoreCase)) return true;   // us, definitely
         if (!Names.Contains(Path.GetFileName(path), StringComparer.OrdinalIgnoreCase)) return false;
 
-        return Cache.GetOrAdd(path, p =>
+        // Keyed on the file's write time too, so a file swapped in later is checked anew.
+        return Cache.GetOrAdd(path + "|" + File.GetLastWriteTimeUtc(path).Ticks, _ =>
         {
-            try { return FileVersionInfo.GetVersionInfo(p).CompanyName == "Chroma Security"; }
+            try { return Signature.Check(path) is (SignatureStatus.Signed, "Chroma Security"); }
             catch { return false; }   // can't read it: treat as unknown rather than trusting it
         });
     }
