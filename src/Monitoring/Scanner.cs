@@ -400,7 +400,8 @@ public sealed class Scanner
         var list = LoadIndex();
         var q = list.FirstOrDefault(x => x.Id == id);
         if (q is null) return "That item isn't in quarantine.";
-        try { File.SetAttributes(q.Stored, FileAttributes.Normal); File.Delete(q.Stored); } catch { }
+        try { File.SetAttributes(q.Stored, FileAttributes.Normal); File.Delete(q.Stored); }
+        catch (Exception ex) { if (File.Exists(q.Stored)) return "Couldn't delete it: " + ex.Message; }
         list.Remove(q); SaveIndex(list);
         Changed?.Invoke();
         return null;

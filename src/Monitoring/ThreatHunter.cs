@@ -32,6 +32,9 @@ public static class ThreatHunter
 
     private static readonly string[] Binaries = [".exe", ".scr", ".pif", ".dll", ".com"];
     private static readonly string[] ScriptExts = [".py", ".pyw", ".ps1", ".vbs", ".vbe", ".js", ".jse", ".bat", ".cmd", ".hta", ".wsf"];
+    // The paths in a Run command that end in one of those: the program (quoted or not), then each quoted or plain argument.
+    private static readonly string AnyExt = "(?:" + string.Join("|", Binaries.Concat(ScriptExts).Select(Regex.Escape)) + ")";
+    private static readonly Regex RunPath = new($@"^\s*""?(?<p>[^""]+?{AnyExt})(?=[""\s,]|$)|""(?<p>[^""]+?{AnyExt})""|(?<=\s)(?<p>[^""\s]+?{AnyExt})(?=[\s,]|$)", RegexOptions.IgnoreCase);
 
     // What a Discord webhook URL looks like.
     private static readonly string[] Webhook =
@@ -289,11 +292,7 @@ public static class ThreatHunter
                 foreach (var name in k.GetValueNames())
                 {
                     var cmd = Environment.ExpandEnvironmentVariables(k.GetValue(name)?.ToString() ?? "");
-                    foreach (var ext in Binaries.Concat(ScriptExts))
-                    {
-                        var i = cmd.IndexOf(ext, StringComparison.OrdinalIgnoreCase);
-                        if (i > 0) { set.Add(cmd[..(i + ext.Length)].Trim('"', ' ')); break; }
-                    }
+                    foreach (Match m in RunPath.Matches(cmd)) set.Add(m.Groups["p"].Value);
                 }
             }
             catch { }

@@ -102,8 +102,10 @@ public sealed class TrafficMonitor : IDisposable
         _hub = hub;
         Alerts = alerts;
         _diagnosis = new Diagnosis(alerts);
-        NetworkChange.NetworkAddressChanged += (_, _) => _localAddresses = NetworkInfo.LocalAddresses();
+        NetworkChange.NetworkAddressChanged += OnAddressChanged;
     }
+
+    private void OnAddressChanged(object? sender, EventArgs e) => _localAddresses = NetworkInfo.LocalAddresses();
 
     public void Start(bool fullMode)
     {
@@ -783,7 +785,8 @@ public sealed class TrafficMonitor : IDisposable
         {
             b.AppendLine("Chroma Guard session summary");
             b.AppendLine($"Started:  {Started:yyyy-MM-dd HH:mm:ss}");
-            b.AppendLine($"Duration: {DateTime.Now - Started:hh\\:mm\\:ss}");
+            var took = DateTime.Now - Started;
+            b.AppendLine($"Duration: {(int)took.TotalHours:00}:{took:mm\\:ss}");
             b.AppendLine($"Mode:     {(FullMode ? "full (per-app capture)" : "limited (not admin)")}");
             if (_gameName is not null) b.AppendLine($"Game:     {_gameName}");
             b.AppendLine($"Data:     {Fmt.Size(_adapterRxTotal)} down, {Fmt.Size(_adapterTxTotal)} up");
@@ -839,6 +842,7 @@ public sealed class TrafficMonitor : IDisposable
 
     public void Dispose()
     {
+        NetworkChange.NetworkAddressChanged -= OnAddressChanged;
         _cts.Cancel();
         _loop?.Wait(TimeSpan.FromSeconds(3));
     }

@@ -59,10 +59,10 @@ public sealed class ClipboardGuard : IDisposable
             if (!Enabled) { _last = null; continue; }
             var now = GetClipboardSequenceNumber();
             if (now == seq) continue;
-            seq = now;
 
             string? text = null;
-            try { if (Clipboard.ContainsText()) text = Clipboard.GetText().Trim(); } catch { continue; }
+            try { if (Clipboard.ContainsText()) text = Clipboard.GetText().Trim(); } catch { continue; }   // held open: read it next time
+            seq = now;
             if (text is null or { Length: < 26 or > 110 }) { _last = null; continue; }
 
             // Bitcoin (bc1q.../1.../3...), Ethereum+BNB (0x...), Litecoin, Monero, Solana, Tron, Dogecoin.
@@ -115,8 +115,8 @@ public sealed class ClipboardGuard : IDisposable
         ("Ethereum / BNB", new(@"^0x[a-fA-F0-9]{40}$")),
         ("Litecoin", new(@"^(ltc1[a-z0-9]{25,62}|[LM][a-km-zA-HJ-NP-Z1-9]{26,33})$")),
         ("Monero", new(@"^4[0-9AB][1-9A-HJ-NP-Za-km-z]{93}$")),
-        ("Solana", new(@"^[1-9A-HJ-NP-Za-km-z]{32,44}$")),
         ("Tron", new(@"^T[1-9A-HJ-NP-Za-km-z]{33}$")),
-        ("Dogecoin", new(@"^D[5-9A-HJ-NP-U][1-9A-HJ-NP-Za-km-z]{32}$"))
+        ("Dogecoin", new(@"^D[5-9A-HJ-NP-U][1-9A-HJ-NP-Za-km-z]{32}$")),
+        ("Solana", new(@"^[1-9A-HJ-NP-Za-km-z]{32,44}$"))   // matches Tron and Dogecoin too: checked last
     ];
 }

@@ -51,7 +51,7 @@ public static class DnsBench
         }))).OrderBy(r => r.ms ?? 9999).ThenBy(r => r.fails).ToList();
 
         var best = results.FirstOrDefault(r => r.ms != null);
-        var mine = results.Where(r => r.current).OrderBy(r => r.ms).FirstOrDefault();
+        var mine = results.Where(r => r.current).OrderBy(r => r.ms ?? 9999).FirstOrDefault();
         string advice =
             best == null ? "No DNS server answered. Check your internet connection."
             : mine != null && (best.current || mine.ms - best.ms < 1)

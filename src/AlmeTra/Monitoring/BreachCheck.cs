@@ -74,8 +74,8 @@ public static class BreachCheck
                 && cnt.ValueKind == JsonValueKind.Number)
                 pastes = cnt.GetInt32();
 
-            Report.LogEvent("breach", breaches.Count.ToString(), breaches.Count, pastes);
             if (breaches.Count == 0 && pastes == 0) return Clear();
+            Report.LogEvent("breach", breaches.Count.ToString(), breaches.Count, pastes);
 
             // Which kinds of data leaked, with the commonest first. A password leak changes the
             // first recommendation below, since it needs a different response from other leaks.

@@ -15,17 +15,18 @@ public static class Report
 
     public sealed record Entry(long At, string Kind, string Detail, double? A = null, double? B = null, double? C = null);
 
-    static List<Entry> Load()
+    static List<Entry> Load(bool strict = false)
     {
         try { return File.Exists(File_) ? JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(File_), Json) ?? new() : new(); }
-        catch { return new(); }
+        catch when (!strict) { return new(); }
     }
 
     static void Add(Entry e)
     {
         lock (Gate)
         {
-            var all = Load();
+            List<Entry> all;
+            try { all = Load(strict: true); } catch { return; }   // a history that can't be read now is kept, not overwritten
             all.Add(e);
             if (all.Count > Max) all.RemoveRange(0, all.Count - Max);
             try { Directory.CreateDirectory(Path.GetDirectoryName(File_)!); File.WriteAllText(File_, JsonSerializer.Serialize(all, Json)); }

@@ -14,10 +14,10 @@ public sealed class Hub
     {
         var ch = Channel.CreateBounded<string>(new BoundedChannelOptions(4)
         { FullMode = BoundedChannelFullMode.DropOldest });
-        var latest = _latest;
-        if (latest != null) ch.Writer.TryWrite(latest);
         var id = Interlocked.Increment(ref _nextId);
         _subscribers[id] = ch;
+        var latest = _latest;   // read after registering: a publish in between reaches this channel either way
+        if (latest != null) ch.Writer.TryWrite(latest);
         return (id, ch.Reader);
     }
 

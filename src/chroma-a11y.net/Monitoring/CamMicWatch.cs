@@ -30,11 +30,13 @@ public sealed class CamMicWatch : IDisposable
     private readonly System.Threading.Timer _timer;
     private HashSet<string> _activeKeys = new();
     private bool _first = true;
+    private readonly object _polling = new();
 
     public CamMicWatch(AlertLog alerts)
     {
         _alerts = alerts;
-        _timer = new System.Threading.Timer(_ => Poll(), null, 3000, 2000);
+        // A poll still running when the next tick comes makes that tick skip, so two polls never overlap.
+        _timer = new System.Threading.Timer(_ => { if (Monitor.TryEnter(_polling)) try { Poll(); } finally { Monitor.Exit(_polling); } }, null, 3000, 2000);
     }
 
     private void Poll()

@@ -52,7 +52,7 @@ public static class ModScanner
         }
         reasons = reasons.Distinct().ToList();
         bool steal = reasons.Any(r => r.Contains("webhooks") || r.Contains("telegram")) && reasons.Any(r => r is "Local Storage" or "leveldb" or "accessToken" or "Login Data" or "encrypted_key");
-        bool exec = reasons.Any(r => r.Contains("exec") || r.Contains("powershell") || r.Contains("cmd.exe") || r.StartsWith("contains a Windows program"));
+        bool exec = reasons.Any(r => r.Contains("exec") || r == "ProcessBuilder" || r.Contains("powershell") || r.Contains("cmd.exe") || r.StartsWith("contains a Windows program"));
         if (steal) return new Scanner.Hit(Scanner.Id(path), "bad", "Mod steals accounts", path, $"\"{Path.GetFileName(path)}\" reads your saved logins/tokens and sends them out ({string.Join(", ", reasons.Take(4))}). Delete it.", "Stealer");
         if (exec && reasons.Any(r => r.Contains("webhooks") || r.Contains("URLClassLoader") || r.Contains("Base64")))
             return new Scanner.Hit(Scanner.Id(path), "warn", "Mod downloads or runs hidden code", path, $"\"{Path.GetFileName(path)}\" can run Windows commands or load code from the internet ({string.Join(", ", reasons.Take(4))}). Real mods rarely need that.", "Loader");

@@ -48,8 +48,8 @@ public sealed class RansomTripwire : IDisposable
 
     void Trip(string file, string what) {
         var now = Environment.TickCount64;
-        if (now - Interlocked.Read(ref _lastTrip) < 5000) return;          // debounce bursts
-        Interlocked.Exchange(ref _lastTrip, now);
+        var last = Interlocked.Read(ref _lastTrip);
+        if (now - last < 5000 || Interlocked.CompareExchange(ref _lastTrip, now, last) != last) return;   // debounce bursts: one trip wins
 
         // Kill the most plausible suspects: unsigned processes in a risky location, started in the last 30 minutes.
         var killed = new List<string>();
@@ -68,8 +68,8 @@ public sealed class RansomTripwire : IDisposable
         Scanner.Notify("Possible ransomware stopped", $"Something {what} a decoy file. {action} Run a Deep Scan now.");
         Report.LogEvent("tripwire", what);
         Changed?.Invoke();
-        // Re-arm after things settle.
-        _ = Task.Run(async () => { await Task.Delay(3000); Disarm(); Arm(); });
+        // Re-arm after things settle, unless it was disarmed or disposed meanwhile.
+        _ = Task.Run(async () => { await Task.Delay(3000); if (Armed) { Disarm(); Arm(); } });
     }
 
     public void Dispose() { foreach (var w in _watchers) w.Dispose(); _watchers.Clear(); }
