@@ -513,7 +513,7 @@ static class Program
         {
             folder = log.Folder,
             keep = log.Keep,
-            cap = 300L * 1024 * 1024,
+            cap = PcapWriter.CapBytes,
             files = log.Files().OrderBy(f => f.Name).Select(f => { f.Refresh(); return new { name = f.Name, bytes = f.Length }; }),
         }));
 

@@ -18,7 +18,7 @@ public static class Ipv4Types
 /// <summary>TCP header flag bits (byte 13).</summary>
 public static class TcpFlagBits
 {
-    public const byte Fin = 0x01, Syn = 0x02, Reset = 0x04, Rst = Reset, Psh = 0x08, Ack = 0x10;
+    public const byte Fin = 0x01, Syn = 0x02, Reset = 0x04, Psh = 0x08, Ack = 0x10;
 }
 
 public enum SignatureStatus { Pending, Signed, Unsigned, Invalid, Unknown }
@@ -136,21 +136,21 @@ public static class IpUtil
 /// <summary>Human-readable sizes and rates.</summary>
 public static class Fmt
 {
-    static readonly CultureInfo C = CultureInfo.InvariantCulture;
+    static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     /// <summary>Bytes per second as bits per second.</summary>
     public static string Rate(double bytesPerSec)
     {
         var bits = bytesPerSec * 8;
-        return bits >= 1e9 ? (bits / 1e9).ToString("0.0", C) + " Gbps"
-             : bits >= 1e6 ? (bits / 1e6).ToString("0.0", C) + " Mbps"
-             : bits >= 1e3 ? (bits / 1e3).ToString("0", C) + " kbps"
-             : bits.ToString("0", C) + " bps";
+        return bits >= 1e9 ? (bits / 1e9).ToString("0.0", Invariant) + " Gbps"
+             : bits >= 1e6 ? (bits / 1e6).ToString("0.0", Invariant) + " Mbps"
+             : bits >= 1e3 ? (bits / 1e3).ToString("0", Invariant) + " kbps"
+             : bits.ToString("0", Invariant) + " bps";
     }
 
     public static string Size(long bytes) =>
-        bytes >= 1L << 30 ? (bytes / (double)(1L << 30)).ToString("0.00", C) + " GB"
-        : bytes >= 1L << 20 ? (bytes / (double)(1L << 20)).ToString("0.0", C) + " MB"
-        : bytes >= 1L << 10 ? (bytes / (double)(1L << 10)).ToString("0", C) + " KB"
-        : bytes.ToString(C) + " B";
+        bytes >= 1L << 30 ? (bytes / (double)(1L << 30)).ToString("0.00", Invariant) + " GB"
+        : bytes >= 1L << 20 ? (bytes / (double)(1L << 20)).ToString("0.0", Invariant) + " MB"
+        : bytes >= 1L << 10 ? (bytes / (double)(1L << 10)).ToString("0", Invariant) + " KB"
+        : bytes.ToString(Invariant) + " B";
 }

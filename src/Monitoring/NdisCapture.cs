@@ -29,14 +29,14 @@ public sealed class NdisCapture : IDisposable
         kwStart | kwEnd | kwSend | kwReceive |
         kwPacket;
 
-    readonly PacketAnalyzer _owner;
+    readonly PacketAnalyzer _analyzer;
     readonly string _sessionName;
     readonly Dictionary<int, ArrayBufferWriter<byte>> _partial = new();
     TraceEventSession _session;
 
     public NdisCapture(PacketAnalyzer analyzer, string instance)
     {
-        _owner = analyzer;
+        _analyzer = analyzer;
         _sessionName = "WeldaDor-Packets-" + instance;
     }
 
@@ -92,7 +92,7 @@ public sealed class NdisCapture : IDisposable
         if (fragLen <= 0 || 12 + fragLen > len) return;
 
         // Filter to the selected adapter's stream (0 = all).
-        var want = _owner.InterfaceIndex;
+        var want = _analyzer.InterfaceIndex;
         if (want != 0 && nicIndex != want) return;
 
         ulong kw = (ulong)e.Keywords;
@@ -102,7 +102,7 @@ public sealed class NdisCapture : IDisposable
 
         var data = _buffer.AsSpan(12, fragLen);
         bool start = (kw & kwStart) != 0, end = (kw & kwEnd) != 0;
-        if (start && end) { _owner.OnFrame(data, wifi, outbound, e.TimeStamp); return; }
+        if (start && end) { _analyzer.OnFrame(data, wifi, outbound, e.TimeStamp); return; }
 
         int proc = e.ProcessorNumber;      // reassembly is per-processor
         if (start) _partial[proc] = new ArrayBufferWriter<byte>(Math.Max(fragLen * 2, 2048));
@@ -111,7 +111,7 @@ public sealed class NdisCapture : IDisposable
         if (buf.WrittenCount > 256 * 1024) { _partial.Remove(proc); return; } // runaway guard
         if (!end) return;
         _partial.Remove(proc);
-        _owner.OnFrame(buf.WrittenSpan, wifi, outbound, e.TimeStamp);
+        _analyzer.OnFrame(buf.WrittenSpan, wifi, outbound, e.TimeStamp);
     }
 
     public void Dispose()

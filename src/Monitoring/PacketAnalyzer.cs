@@ -97,21 +97,21 @@ public sealed partial class PacketAnalyzer : IDisposable
     // One frame off the wire.
     public void OnFrame(ReadOnlySpan<byte> frame, bool wifi, bool? outbound, DateTime timestamp)
     {
-        var raw = new PacketInfo();
-        if (!FrameParser.TryParse(frame, wifi, raw, out int l2Len))
+        var packet = new PacketInfo();
+        if (!FrameParser.TryParse(frame, wifi, packet, out int l2Len))
             return;
 
         var ts = timestamp.ToUniversalTime();
-        raw.Time = ts;
+        packet.Time = ts;
         // Preferred: the direction the capture reported. Fallback: whether our own MAC is the source.
-        raw.Outbound = outbound ?? raw.SrcMac == _myMac;
-        raw.WireLength = 14 + frame.Length - l2Len;
+        packet.Outbound = outbound ?? packet.SrcMac == _myMac;
+        packet.WireLength = 14 + frame.Length - l2Len;
 
         lock (_lock)
         {
             var l3 = frame.Slice(l2Len);
-            _pcap.Write(ts, raw.DstMac, raw.SrcMac, raw.EtherType, l3);
-            Account(raw, l3);
+            _pcap.Write(ts, packet.DstMac, packet.SrcMac, packet.EtherType, l3);
+            Account(packet, l3);
         }
     }
 
@@ -342,7 +342,7 @@ public sealed partial class PacketAnalyzer : IDisposable
 
     static string? Describe(PacketInfo p)
     {
-        string? what = p.Protocol switch
+        return p.Protocol switch
         {
             Ipv4Types.Tcp => (p.TcpFlags & (TcpFlagBits.Syn | TcpFlagBits.Ack)) switch
             {
@@ -362,7 +362,6 @@ public sealed partial class PacketAnalyzer : IDisposable
             Ipv4Types.Igmp => "group membership",
             _ => null,
         };
-        return what;
     }
 
     // Called about once a second by the capture loop.
@@ -466,11 +465,11 @@ public sealed partial class PacketAnalyzer : IDisposable
                 eventsLost = Source?.EventsLost ?? 0,
                 pcapFile = _pcap.CurrentFile,
                 pcapBytes = _pcap.TotalBytes,
-                pcapUsed = Math.Min(_pcap.TotalBytes, 314_572_800L),
-                pcapLimit = 314_572_800L,
+                pcapUsed = Math.Min(_pcap.TotalBytes, PcapWriter.CapBytes),
+                pcapLimit = PcapWriter.CapBytes,
                 pcapPaused = _pcap.Paused,
                 pcapDropped = _pcap.DroppedFiles,
-                snapLength = 160,
+                snapLength = PcapWriter.SnapLength,
                 pktIn = _all.PktInTotal,
                 pktOut = _all.PktOutTotal,
                 rx = _all.RxTotal,
@@ -513,7 +512,7 @@ public sealed partial class PacketAnalyzer : IDisposable
                 }).ToList(),
             };
 
-            return new CaptureSecond((double)_unowned.Now.Rx, stats, findings);
+            return new CaptureSecond(_unowned.Now.Rx, stats, findings);
         }
     }
 

@@ -119,18 +119,18 @@ public static class FrameParser
     {
         switch (p.Protocol)
         {
-            case 6: // TCP
+            case Ipv4Types.Tcp:
                 if (l4.Length < 14) break;
                 p.SrcPort = BinaryPrimitives.ReadUInt16BigEndian(l4);
                 p.DstPort = BinaryPrimitives.ReadUInt16BigEndian(l4[2..]);
                 p.TcpFlags = l4[13];
                 break;
-            case 17: // UDP
+            case Ipv4Types.Udp:
                 if (l4.Length < 4) break;
                 p.SrcPort = BinaryPrimitives.ReadUInt16BigEndian(l4);
                 p.DstPort = BinaryPrimitives.ReadUInt16BigEndian(l4[2..]);
                 break;
-            case 1 or 58: // ICMP / ICMPv6 — no ports
+            case Ipv4Types.Icmp or Ipv4Types.IcmpV6: // no ports
                 if (l4.Length >= 1) p.IcmpType = l4[0];
                 break;
         }

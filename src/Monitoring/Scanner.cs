@@ -41,8 +41,7 @@ public sealed class Scanner
         lock (_gate)
         {
             if (State == "running") return "A scan is already running.";
-            var m = mode; var s = Now();
-            State = "running"; Mode = m; Stage = "Starting…"; FilesChecked = 0; Started = s; Finished = null; Hits = []; Checks = [];
+            State = "running"; Mode = mode; Stage = "Starting…"; FilesChecked = 0; Started = Now(); Finished = null; Hits = []; Checks = [];
         }
         Changed?.Invoke();
         _ = Task.Run(() => RunAsync(mode == "deep"));

@@ -140,14 +140,14 @@ public sealed class SessionLog : IDisposable
         string Stamp(DateTime utc) => utc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
 
         var k = f.Key;
-        var proto = k.Proto switch { 6 => "TCP", 17 => "UDP", 1 => "ICMP", 58 => "ICMPv6", 2 => "IGMP", _ => k.Proto.ToString(CultureInfo.InvariantCulture) };
+        var proto = k.Proto switch { Ipv4Types.Tcp => "TCP", Ipv4Types.Udp => "UDP", Ipv4Types.Icmp => "ICMP", Ipv4Types.IcmpV6 => "ICMPv6", Ipv4Types.Igmp => "IGMP", _ => k.Proto.ToString(CultureInfo.InvariantCulture) };
 
         var flags = new List<string>(5);
-        if ((f.Flags & (byte)TcpFlagBits.Syn) != 0) flags.Add("SYN");
-        if ((f.Flags & (byte)TcpFlagBits.Ack) != 0) flags.Add("ACK");
-        if ((f.Flags & (byte)TcpFlagBits.Psh) != 0) flags.Add("PSH");
-        if ((f.Flags & (byte)TcpFlagBits.Fin) != 0) flags.Add("FIN");
-        if ((f.Flags & (byte)TcpFlagBits.Rst) != 0) flags.Add("RST");
+        if ((f.Flags & TcpFlagBits.Syn) != 0) flags.Add("SYN");
+        if ((f.Flags & TcpFlagBits.Ack) != 0) flags.Add("ACK");
+        if ((f.Flags & TcpFlagBits.Psh) != 0) flags.Add("PSH");
+        if ((f.Flags & TcpFlagBits.Fin) != 0) flags.Add("FIN");
+        if ((f.Flags & TcpFlagBits.Reset) != 0) flags.Add("RST");
 
         lock (_lock) if (!_disposed)
         {
