@@ -14,7 +14,7 @@ namespace WeldaDor.App;
 public sealed class MainWindow : Form
 {
     private readonly TrafficMonitor _monitor;
-    private readonly System.Windows.Forms.Timer _title = new() { Interval = 1000 };
+    private readonly System.Windows.Forms.Timer _titleTimer = new() { Interval = 1000 };
     private readonly NotifyIcon _toasts = new() { Icon = SystemIcons.Application, Text = "Chroma Guard", Visible = true };
     /// <summary>A lag mark shows in the title until then (Environment.TickCount64).</summary>
     private long _markShownUntil;
@@ -33,8 +33,8 @@ public sealed class MainWindow : Form
         Controls.Add(web);   // Fill first, so the menu docks above it
         Controls.Add(menu);
 
-        _title.Tick += (_, _) => ShowState();
-        _title.Start();
+        _titleTimer.Tick += (_, _) => ShowState();
+        _titleTimer.Start();
         _monitor.Marked += OnMarked;
         Scanner.Toast += OnToast;
     }
@@ -79,7 +79,7 @@ public sealed class MainWindow : Form
             _monitor.Marked -= OnMarked;
             Scanner.Toast -= OnToast;
             _toasts.Dispose();
-            _title.Dispose();
+            _titleTimer.Dispose();
         }
         base.Dispose(disposing);
     }

@@ -57,20 +57,20 @@ public sealed class ClipboardGuard : IDisposable
         {
             Thread.Sleep(250);
             if (!Enabled) { _last = null; continue; }
-            var now = GetClipboardSequenceNumber();
-            if (now == seq) continue;
+            var current = GetClipboardSequenceNumber();
+            if (current == seq) continue;
 
             string? text = null;
             try { if (Clipboard.ContainsText()) text = Clipboard.GetText().Trim(); } catch { continue; }   // held open: read it next time
-            seq = now;
+            seq = current;
             if (text is null or { Length: < 26 or > 110 }) { _last = null; continue; }
 
             // Bitcoin (bc1q.../1.../3...), Ethereum+BNB (0x...), Litecoin, Monero, Solana, Tron, Dogecoin.
             var kind = Wallets.FirstOrDefault(w => w.re.IsMatch(text)).name;
             if (kind is null) { _last = null; continue; }
-            var now2 = Environment.TickCount64;
+            var now = Environment.TickCount64;
             // A different address of the same kind within 1.5 s of the last copy is a swap, not a new copy.
-            if (_last is { } l && l.kind == kind && l.addr != text && now2 - l.ts < 1500)
+            if (_last is { } l && l.kind == kind && l.addr != text && now - l.ts < 1500)
             {
                 var owner = OwnerName();
                 lock (Caught)
@@ -85,7 +85,7 @@ public sealed class ClipboardGuard : IDisposable
                 try { Clipboard.SetText(l.addr); } catch { }
                 Changed?.Invoke();
             }
-            else _last = (kind, text, now2);
+            else _last = (kind, text, now);
         }
     }
 

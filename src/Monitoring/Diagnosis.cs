@@ -52,7 +52,7 @@ public sealed class Diagnosis
     public Verdict Evaluate(SecondContext c)
     {
         var lag = new List<Finding>();
-        var sec = new List<Finding>();
+        var security = new List<Finding>();
         var notes = new List<string>();
         _touched.Clear();
         _peakUpload = Math.Max(_peakUpload * 0.9995, c.Point.NicTx);
@@ -68,8 +68,8 @@ public sealed class Diagnosis
                 $"High TCP retransmits ({c.Point.Retrans:0}/s): data is being lost and re-sent somewhere between you and the internet.");
         }
 
-        CheckSecurity(c, sec);
-        sec.AddRange(c.CaptureFindings);
+        CheckSecurity(c, security);
+        security.AddRange(c.CaptureFindings);
 
         if (!c.FullMode)
         {
@@ -90,8 +90,8 @@ public sealed class Diagnosis
             _streaks.Remove(stale);
         }
 
-        var (sev, headline) = Headline(lag, sec);
-        return new Verdict(sev, headline, lag, sec, notes);
+        var (sev, headline) = Headline(lag, security);
+        return new Verdict(sev, headline, lag, security, notes);
     }
 
     /// <summary>True once this condition has held for <paramref name="seconds"/> in a row.</summary>
@@ -119,10 +119,10 @@ public sealed class Diagnosis
             var rate = down ? p.RxAvg : p.TxAvg;
             if (!Sustained($"hog:{p.Pid}", rate >= threshold, 5)) continue;
 
-            var these = (down ? "downloading" : "uploading") + " at " + Fmt.Rate(rate);
-            lag.Add(new Finding("warn", p.Name + " is " + these));
+            var activity = (down ? "downloading" : "uploading") + " at " + Fmt.Rate(rate);
+            lag.Add(new Finding("warn", p.Name + " is " + activity));
             Alerts.Raise("hog:" + p.Name, 180, "warn", "lag",
-                $"{p.Name} is {these}{(c.Game is null ? "" : " while " + c.Game.Name + " is running")}. " +
+                $"{p.Name} is {activity}{(c.Game is null ? "" : " while " + c.Game.Name + " is running")}. " +
                 "Background downloads/uploads fight your game for bandwidth, so pause it while playing.");
         }
     }
@@ -140,13 +140,13 @@ public sealed class Diagnosis
             Alerts.Raise("router-loss", 120, "bad", "lag",
                 $"Packet loss between your PC and router ({r.RecentLossPct:0}%). That's inside your home network" + (wifi ? ". Wi-Fi is the usual cause: try a cable or move closer to the router." : "."));
         }
-        else if (r.Recent is { } rp && (rp >= 20 || r.Jitter >= 15))
+        else if (r.Recent is { } routerMs && (routerMs >= 20 || r.Jitter >= 15))
         {
-            lag.Add(new Finding("warn", rp >= 20
-                ? $"Router ping is {rp:0} ms (wired is about 1 ms){(wifi ? ", Wi-Fi delay" : "")}"
+            lag.Add(new Finding("warn", routerMs >= 20
+                ? $"Router ping is {routerMs:0} ms (wired is about 1 ms){(wifi ? ", Wi-Fi delay" : "")}"
                 : $"Router ping is jumpy (±{r.Jitter:0} ms, peaks of {r.Max:0} ms){(wifi ? ", Wi-Fi instability" : "")}"));
             Alerts.Raise("router-slow", 300, "warn", "lag",
-                $"Slow/unstable link to your router: {rp:0} ms avg, {r.Jitter:0} ms jitter. "
+                $"Slow/unstable link to your router: {routerMs:0} ms avg, {r.Jitter:0} ms jitter. "
                 + (wifi ? "You're on Wi-Fi, and a cable usually fixes this." : "Another device downloading, or the router itself, may be struggling."));
         }
 
@@ -157,9 +157,9 @@ public sealed class Diagnosis
             Alerts.Raise("isp-loss", 120, "bad", "lag",
                 $"Packet loss beyond your router ({c.Internet.RecentLossPct:0}%) while the router itself is fine. That points at your modem or ISP.");
         }
-        else if (c.Internet.Recent is { } ip && ip >= 150)
+        else if (c.Internet.Recent is { } internetMs && internetMs >= 150)
         {
-            lag.Add(new Finding("warn", $"Ping to the internet is high ({ip:0} ms)"));
+            lag.Add(new Finding("warn", $"Ping to the internet is high ({internetMs:0} ms)"));
         }
 
         CheckSpike("internet", c.Internet, c);

@@ -52,13 +52,13 @@ public sealed class PingTarget(string name)
             var all = _samples.ToArray();
             var ok = all.Where(x => x is not null).Select(x => x!.Value).ToArray();
             var recent = all.TakeLast(10).ToArray();
-            var rok = recent.Where(x => x is not null).Select(x => x!.Value).ToArray();
+            var recentOk = recent.Where(x => x is not null).Select(x => x!.Value).ToArray();
             var sorted = ok.Order().ToArray();
             var replied = _replies > 0;
             return new(
                 Name, Address?.ToString(),
                 all.Length == 0 ? null : all[^1],
-                rok.Length == 0 ? null : rok.Average(),
+                recentOk.Length == 0 ? null : recentOk.Average(),
                 ok.Length == 0 ? null : ok.Average(),
                 ok.Length == 0 ? null : ok.Min(),
                 ok.Length == 0 ? null : ok.Max(),

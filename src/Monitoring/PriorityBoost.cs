@@ -21,7 +21,7 @@ public sealed class PriorityBoost
 
     private readonly object _lock = new();
     private readonly Dictionary<int, (Process Proc, ProcessPriorityClass Was)> _changed = [];
-    private int? _game;
+    private int? _gamePid;
 
     public bool On { get; set; }
 
@@ -31,7 +31,7 @@ public sealed class PriorityBoost
         lock (_lock)
         {
             if (!On || gamePid is not int pid) { RestoreLocked(); return; }
-            if (_game != pid) { RestoreLocked(); _game = pid; }
+            if (_gamePid != pid) { RestoreLocked(); _gamePid = pid; }
             try { Hold(Process.GetProcessById(pid), ProcessPriorityClass.High); }
             catch (ArgumentException) { }                               // the game has exited
             foreach (var proc in Process.GetProcesses())
@@ -73,6 +73,6 @@ public sealed class PriorityBoost
             proc.Dispose();
         }
         _changed.Clear();
-        _game = null;
+        _gamePid = null;
     }
 }

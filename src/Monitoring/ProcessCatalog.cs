@@ -123,7 +123,7 @@ public sealed class ProcessCatalog : IDisposable
         var lower = name.ToLowerInvariant();
         bool isTemp = path is not null && (path.Contains("\\Temp\\", StringComparison.OrdinalIgnoreCase)
                                          || path.Contains("\\Downloads\\", StringComparison.OrdinalIgnoreCase));
-        var rmt     = RemoteAccessTools.FirstOrDefault(t => lower.StartsWith(t.Image, StringComparison.Ordinal)).Label;
+        var remoteTool = RemoteAccessTools.FirstOrDefault(t => lower.StartsWith(t.Image, StringComparison.Ordinal)).Label;
 
         SignatureResult? sig = null;
         if (path is not null && !isWin && !isStore)
@@ -131,9 +131,9 @@ public sealed class ProcessCatalog : IDisposable
             // One verification per path; the result is filled in later by the worker lane.
             sig = _signatures.GetOrAdd(path, p =>
             {
-                var async = new SignatureResult();
-                _queue.Writer.TryWrite((p, async));
-                return async;
+                var pending = new SignatureResult();
+                _queue.Writer.TryWrite((p, pending));
+                return pending;
             });
         }
 
@@ -142,7 +142,7 @@ public sealed class ProcessCatalog : IDisposable
             Pid = pid, Name = name, Path = path, IsWindowsFile = isWin,
             IsStoreApp = isStore,
             IsGameLibrary = isLibrary,
-            IsTemp = isTemp, RemoteAccessTool = rmt,
+            IsTemp = isTemp, RemoteAccessTool = remoteTool,
             Signature = sig,
         };
     }

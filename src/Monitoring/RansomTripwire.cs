@@ -43,7 +43,7 @@ public sealed class RansomTripwire : IDisposable
 
     public void Disarm() {
         foreach (var w in _watchers) w.Dispose(); _watchers.Clear();
-        foreach (var dir in Folders()) { var d = Path.Combine(dir, DecoyName); try { if (File.Exists(d)) { File.SetAttributes(d, FileAttributes.Normal); File.Delete(d); } } catch { } }
+        foreach (var dir in Folders()) { var decoy = Path.Combine(dir, DecoyName); try { if (File.Exists(decoy)) { File.SetAttributes(decoy, FileAttributes.Normal); File.Delete(decoy); } } catch { } }
     }
 
     void Trip(string file, string what) {
@@ -57,7 +57,7 @@ public sealed class RansomTripwire : IDisposable
             try {
                 if (DateTime.Now - p.StartTime > TimeSpan.FromMinutes(30)) continue;
                 var path = p.MainModule?.FileName; if (path is null || !Scanner.InRisky(path)) continue;
-                if (Signature.Check(path).Item1 == SignatureStatus.Signed) continue;
+                if (Signature.Check(path).Status == SignatureStatus.Signed) continue;
                 p.Kill(entireProcessTree: true); killed.Add(Path.GetFileName(path));
             } catch { } finally { p.Dispose(); }
         }

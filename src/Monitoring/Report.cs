@@ -79,7 +79,7 @@ public static class Report
         var speeds = all.Where(e => e.Kind == "speed").ToList();
         var sessions = GameHistory.Load().Where(g => g.Started >= DateTime.Now.AddDays(-7)).ToList();
 
-        double? Avg(IEnumerable<double?> v) { var l = v.Where(p => p.HasValue).Select(q => q!.Value).ToList(); return l.Count > 0 ? (double?)Math.Round(l.Average(), 1) : null; }
+        double? Avg(IEnumerable<double?> v) { var l = v.Where(p => p.HasValue).Select(q => q.Value).ToList(); return l.Count > 0 ? Math.Round(l.Average(), 1) : null; }
 
         return new
         {

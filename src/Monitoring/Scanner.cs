@@ -308,15 +308,15 @@ public sealed class Scanner
     private static readonly string[] DocLike = [".pdf", ".doc", ".docx", ".xls", ".xlsx", ".txt", ".jpg", ".jpeg", ".png", ".gif", ".mp3", ".mp4", ".zip", ".rar"];
 
     private sealed record QItem(string Id, string Name, string Original, string Stored, long At);
-    private static string Index => Path.Combine(QuarantineDir, "index.json");
+    private static string IndexPath => Path.Combine(QuarantineDir, "index.json");
 
     private static List<QItem> LoadIndex()
     {
         try
         {
-            return !File.Exists(Index)
+            return !File.Exists(IndexPath)
                 ? []
-                : JsonSerializer.Deserialize<List<QItem>>(File.ReadAllText(Index)) ?? [];
+                : JsonSerializer.Deserialize<List<QItem>>(File.ReadAllText(IndexPath)) ?? [];
         }
         catch { return []; } // a corrupt index is the same, to the person, as an empty one — not a crash
     }
@@ -324,7 +324,7 @@ public sealed class Scanner
     private static void SaveIndex(List<QItem> list)
     {
         Directory.CreateDirectory(QuarantineDir);
-        File.WriteAllText(Index, JsonSerializer.Serialize(list));
+        File.WriteAllText(IndexPath, JsonSerializer.Serialize(list));
     }
 
     public static List<object> QuarantineList() =>

@@ -23,13 +23,13 @@ public static class ServiceStatus
 
     public static async Task<object> CheckAsync()
     {
-        var at = Environment.GetEnvironmentVariable("CHROMA_STATUS_URL");      // one host standing in for them all
+        var statusUrl = Environment.GetEnvironmentVariable("CHROMA_STATUS_URL");      // one host standing in for them all
         var services = await Task.WhenAll(Services.Select(async s =>
         {
             var sw = Stopwatch.StartNew();
             try
             {
-                using var r = await Http.GetAsync(at is null ? s.Url : $"{at.TrimEnd('/')}/status/{s.Id}", HttpCompletionOption.ResponseHeadersRead);
+                using var r = await Http.GetAsync(statusUrl is null ? s.Url : $"{statusUrl.TrimEnd('/')}/status/{s.Id}", HttpCompletionOption.ResponseHeadersRead);
                 double ms = Math.Round(sw.Elapsed.TotalMilliseconds);
                 int code = (int)r.StatusCode;
                 return new { name = s.Name, state = code >= 500 ? "problems" : ms > 1500 ? "slow" : "up", ms = (double?)ms,

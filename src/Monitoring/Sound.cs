@@ -5,12 +5,12 @@ namespace WeldaDor.Monitoring;
 /// Tiny audible alert (throttled).
 public static class Sound
 {
-    static long _last, _lastMark;
+    static long _lastBeep, _lastMark;
     public static void Beep(int frequency = 1200, int ms = 70)
     {
         long now = Environment.TickCount64;
-        if (now - Interlocked.Read(ref _last) < 2000) return;
-        Interlocked.Exchange(ref _last, now);
+        if (now - Interlocked.Read(ref _lastBeep) < 2000) return;
+        Interlocked.Exchange(ref _lastBeep, now);
         Play(frequency, ms);
     }
 

@@ -131,7 +131,7 @@ public static class ThreatHunter
         {
             if (!Directory.Exists(root)) continue;
             IEnumerable<string> files;
-            try { files = Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = depth > 0, MaxRecursionDepth = depth, IgnoreInaccessible = true, AttributesToSkip = 0 }); }
+            try { files = Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = depth > 0, MaxRecursionDepth = depth, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None }); }
             catch { continue; }
 
             foreach (var path in files)

@@ -132,7 +132,7 @@ public sealed class TrafficMonitor : IDisposable
     /// <summary>Devices on the local network. Null when detection hasn't run.</summary>
     public LanDevices? Lan { get; set; }
 
-    /// <summary>Everything people actually change. Null until app.cs wires it up.</summary>
+    /// <summary>Everything people actually change. Null until Program wires it up.</summary>
     public SettingsStore? Settings { get; set; }
 
     /// <summary>Hotkeys can't be captured in the browser, and RegisterHotKey needs a real HWND,
@@ -185,8 +185,7 @@ public sealed class TrafficMonitor : IDisposable
         }
     }
 
-    /// <summary>Forget any game, pinned or detected, and stop detecting until asked. Without this
-    /// there was no way back: pinning disabled auto-detection for good (GAM-01).</summary>
+    /// <summary>Forget any game, pinned or detected, and stop detecting until asked.</summary>
     public void ClearGame()
     {
         lock (_lock)

@@ -52,13 +52,13 @@ public static class WifiScan
     private static string Advice(List<Network> networks)
     {
         if (networks.Count == 0) return "No Wi-Fi networks in range.";
-        var near = networks.Where(n => n.Band == "2.4 GHz").ToList();
-        if (near.Count == 0) return "Every network in range is on 5 or 6 GHz, where channels don't overlap. Crowding isn't a problem here.";
+        var on24Ghz = networks.Where(n => n.Band == "2.4 GHz").ToList();
+        if (on24Ghz.Count == 0) return "Every network in range is on 5 or 6 GHz, where channels don't overlap. Crowding isn't a problem here.";
         // A 2.4 GHz channel overlaps four either side, so only 1, 6 and 11 stay clear of each other;
         // the stronger a neighbour's signal, the more it gets in the way.
-        IEnumerable<Network> Overlapping(int c) => near.Where(n => Math.Abs(n.Channel - c) < 5);
+        IEnumerable<Network> Overlapping(int c) => on24Ghz.Where(n => Math.Abs(n.Channel - c) < 5);
         int best = new[] { 1, 6, 11 }.MinBy(c => Overlapping(c).Sum(n => n.Signal));
-        return $"On 2.4 GHz, channel {best} is the least crowded ({Overlapping(best).Count()} of {near.Count} networks overlap it). "
+        return $"On 2.4 GHz, channel {best} is the least crowded ({Overlapping(best).Count()} of {on24Ghz.Count} networks overlap it). "
             + $"If your router uses 2.4 GHz, set it to channel {best}; 5 GHz, where channels don't overlap, is better still for games.";
     }
 }

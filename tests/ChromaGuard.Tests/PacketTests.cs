@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ChromaGuard.Tests;
 
-// Pro packet analysis (job 37) from behind the gate: frames fed to the analyzer as NdisCapture feeds them.
+// Pro packet analysis from behind the gate: frames fed to the analyzer as NdisCapture feeds them.
 public class PacketTests
 {
     static IPAddress Ip(string s) => IPAddress.Parse(s);
