@@ -325,10 +325,10 @@ static class Program
     static void CleanOldExtractions()
     {
         var current = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('\\'));
-        var extrasRoot = current.Parent;     // ...\.net\ChromaGuard
-        if (extrasRoot != null && extrasRoot.Name.Equals("ChromaGuard", StringComparison.OrdinalIgnoreCase)
-            && string.Equals(extrasRoot.Parent?.Name, ".net", StringComparison.OrdinalIgnoreCase))
-            foreach (var dir in extrasRoot.GetDirectories())
+        var extractionsRoot = current.Parent;     // ...\.net\ChromaGuard
+        if (extractionsRoot != null && extractionsRoot.Name.Equals("ChromaGuard", StringComparison.OrdinalIgnoreCase)
+            && string.Equals(extractionsRoot.Parent?.Name, ".net", StringComparison.OrdinalIgnoreCase))
+            foreach (var dir in extractionsRoot.GetDirectories())
                 if (!dir.FullName.Equals(current.FullName, StringComparison.OrdinalIgnoreCase))
                 {
                     try { dir.Delete(true); } catch (IOException) { } catch (UnauthorizedAccessException) { }

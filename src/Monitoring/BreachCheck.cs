@@ -52,18 +52,18 @@ public static class BreachCheck
                 foreach (var d in details.EnumerateArray())
                 {
                     breaches.Add(new Breach(
-                        Name: S(d, "breach") ?? "Unknown",
-                        Domain: S(d, "domain"),
-                        Date: S(d, "xposed_date"),
-                        Data: (S(d, "xposed_data") ?? "")
+                        Name: Str(d, "breach") ?? "Unknown",
+                        Domain: Str(d, "domain"),
+                        Date: Str(d, "xposed_date"),
+                        Data: (Str(d, "xposed_data") ?? "")
                             .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
-                        Description: S(d, "details"),
-                        Records: N(d, "xposed_records"),
-                        Verified: S(d, "verified") == "Yes",
-                        Industry: S(d, "industry"),
-                        PasswordRisk: S(d, "password_risk")?.ToLowerInvariant(),
-                        Reference: S(d, "references") is { Length: > 0 } r && r.StartsWith("http") ? r : null,
-                        Added: S(d, "added")));
+                        Description: Str(d, "details"),
+                        Records: Number(d, "xposed_records"),
+                        Verified: Str(d, "verified") == "Yes",
+                        Industry: Str(d, "industry"),
+                        PasswordRisk: Str(d, "password_risk")?.ToLowerInvariant(),
+                        Reference: Str(d, "references") is { Length: > 0 } r && r.StartsWith("http") ? r : null,
+                        Added: Str(d, "added")));
                 }
             }
 
@@ -115,13 +115,13 @@ public static class BreachCheck
         }
     }
 
-    private static string? S(JsonElement element, string name)
+    private static string? Str(JsonElement element, string name)
     {
         if (!element.TryGetProperty(name, out var e) || e.ValueKind != JsonValueKind.String) return null;
         return e.GetString();
     }
 
-    private static long? N(JsonElement element, string name)
+    private static long? Number(JsonElement element, string name)
     {
         if (!element.TryGetProperty(name, out var e) || e.ValueKind != JsonValueKind.Number) return null;
         return e.GetInt64();
